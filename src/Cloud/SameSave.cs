@@ -69,7 +69,7 @@ internal static class SameSave
         if (pairs.Any(r => Holds(db, r.table, r.before)))
             throw new NotSavedException(
                 "This was saved at the first try — the answer was lost on the way back, and it is in the list now. Nothing has been saved twice.",
-                unreachable: false);
+                offline: false);
 
         // Renames the rows this ledger holds under the new ids to the ids first sent, so its rows
         // carry the same ids as the lost save.

@@ -47,9 +47,9 @@ internal static class ShopSettingsSync
         var task = Task.Run(() => api.PostAsync("/api/web/settings/shop", new { values = new Dictionary<string, string> { [Space + key] = value ?? string.Empty } }));
         // A timeout counts as unreachable; the post itself is not cancelled.
         if (!task.Wait(Wait))
-            throw new NotSavedException("Internet not connected — the setting was not changed. Try again when the line is back.", unreachable: true);
+            throw new NotSavedException("Internet not connected — the setting was not changed. Try again when the line is back.", offline: true);
         if (!task.Result.Ok)
-            throw new NotSavedException(task.Result.Error ?? "The server would not take that setting, and nothing was changed.", unreachable: false);
+            throw new NotSavedException(task.Result.Error ?? "The server would not take that setting, and nothing was changed.", offline: false);
     }
 
     /// <summary>Reads every shared per-shop setting and writes whatever the server has into this laptop's own settings - an empty server value deletes the counter's row, so the next read falls back to its own default. Returns false without touching anything when the server was not reached or sent no values.</summary>

@@ -275,7 +275,7 @@ public sealed class SaleRepository
     /// <summary>
     /// With NumbersComeFromTheServer returning true, the local-counter branch is not taken and one
     /// server number is asked for. An empty answer stops the save with a NotSavedException marked
-    /// notConnected. The flag in the result is false on both branches.
+    /// offline. The flag in the result is false on both branches.
     /// </summary>
     private async Task<(string invoiceNo, bool numbered)> NumberAsync()
     {
@@ -284,7 +284,7 @@ public sealed class SaleRepository
         if (numbers.Count == 0)
             throw new Cloud.NotSavedException(
                 "Internet not connected — this bill has not been saved and has no number yet. It is still on the screen; save it again when the line is back.",
-                notConnected: true);
+                offline: true);
         return (numbers[0], false);
     }
 

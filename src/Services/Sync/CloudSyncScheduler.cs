@@ -63,7 +63,7 @@ public sealed class CloudSyncScheduler : IDisposable
     /// <paramref name="ifBusy"/> is handed back instead, without running anything, when a sync is already
     /// running or the scheduler has been disposed.
     /// </summary>
-    public async Task<T> ExclusiveAsync<T>(Func<CloudClient, Task<T>> what, T ifBusy)
+    public async Task<T> ExclusiveAsync<T>(Func<CloudClient, Task<T>> what, T ifBusy = default!)
     {
         // Checking _disposed first keeps Client from building a new client after Dispose.
         if (_disposed || _running) return ifBusy;
