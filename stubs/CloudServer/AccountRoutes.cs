@@ -1,0 +1,7 @@
+// PLACEHOLDER (issue 4)
+namespace CloudServer;
+
+public static class AccountRoutes
+{
+    public static void Map(WebApplication app, ServerData data) { }
+}

@@ -1,0 +1,11 @@
+// PLACEHOLDER (issue 3): the shops the stand-in keeps, by shop key.
+namespace CloudServer;
+
+public sealed class ServerData
+{
+    /// <summary>Makes a new shop with this name and returns its key.</summary>
+    public string NewShop(string name) => throw new NotImplementedException();
+
+    /// <summary>Whether a shop has this key.</summary>
+    public bool HasShop(string key) => throw new NotImplementedException();
+}
