@@ -20,8 +20,11 @@ public sealed record ReportLine(string Name, double Qty, double Amount);
 /// What the Reports screen shows. Periods are half-open like SaleRepository.Between: from is
 /// included, to is not, so a single day runs from its midnight to the next.
 /// </summary>
-public sealed class ReportRepository(AppDatabase db)
+public sealed class ReportRepository
 {
+    private readonly AppDatabase _db;
+    public ReportRepository(AppDatabase db) => _db = db;
+
     /// <summary>
     /// Confirmed bills of the period with what was paid on them, and the expenses rows of the
     /// period split into money out and money in. Cancelled bills count nowhere.
@@ -32,7 +35,7 @@ public sealed class ReportRepository(AppDatabase db)
         int bills;
         // Collected is the bills' paid_amount, which payments collected later raise too, so the
         // payments table is not added on top.
-        using (var cmd = db.Command(
+        using (var cmd = _db.Command(
             "SELECT COALESCE(SUM(total), 0), COALESCE(SUM(paid_amount), 0), COUNT(*) FROM sales " +
             "WHERE status = $status AND occurred_at >= $from AND occurred_at < $to"))
         {
@@ -47,7 +50,7 @@ public sealed class ReportRepository(AppDatabase db)
         }
 
         // An expense and a refund paid out are both money out; cash taken in is other income.
-        using var money = db.Command(
+        using var money = _db.Command(
             "SELECT COALESCE(SUM(CASE WHEN direction IN ($moneyOut, $cashOut) THEN amount ELSE 0 END), 0), " +
             "COALESCE(SUM(CASE WHEN direction = $cashIn THEN amount ELSE 0 END), 0) FROM expenses " +
             "WHERE occurred_at >= $from AND occurred_at < $to");
@@ -69,7 +72,7 @@ public sealed class ReportRepository(AppDatabase db)
         // Quantities are summed in base units, so a product sold in two units adds up. A line
         // with no product keeps its description, or "Item" when that is empty, and lines of such
         // descriptions are grouped by it.
-        using var cmd = db.Command(
+        using var cmd = _db.Command(
             "SELECT COALESCE(p.name, NULLIF(i.description, ''), 'Item'), SUM(i.qty_base), SUM(i.line_total) " +
             "FROM sale_items i JOIN sales s ON s.id = i.sale_id LEFT JOIN products p ON p.id = i.product_id " +
             "WHERE s.status = $status AND s.occurred_at >= $from AND s.occurred_at < $to " +
@@ -93,7 +96,7 @@ public sealed class ReportRepository(AppDatabase db)
     {
         // Expiry dates are stored as local midnights, so anything before the midnight 31 days on
         // expires at most 30 days from today.
-        using var cmd = db.Command(
+        using var cmd = _db.Command(
             "SELECT p.name, b.batch_no, b.expiry_date, SUM(m.qty_base) FROM stock_batches b " +
             "JOIN products p ON p.id = b.product_id JOIN stock_moves m ON m.batch_id = b.id " +
             "WHERE b.expiry_date IS NOT NULL AND b.expiry_date < $until " +
