@@ -255,7 +255,7 @@ public partial class SettingsView : UserControl, IRefreshable
             Say(ShopSaidBox, ShopSaidText, warning, ok: false);
             return;
         }
-        _shop.Save(profile);
+        _shop.Save(profile with { Email = _shop.Get().Email });
         Say(ShopSaidBox, ShopSaidText, "Saved. New bills will print this.", ok: true);
     }
 
@@ -703,6 +703,9 @@ public partial class SettingsView : UserControl, IRefreshable
         if (box.Tag is not string key) return;
         var field = ProductField.FromKey(key);
         if (field == null) return;
+        // The rows' boxes are built after the refill flag is down, and each ticked one raises
+        // Checked; a tick that matches what is stored is not a change to send.
+        if (HiddenProductFields.Read(App.Db).Shows(field) == (box.IsChecked == true)) return;
 
         // Rereads the stored set, changes just this field and saves it. Each tick is stored at
         // once, and the other fields keep their stored state.
@@ -809,6 +812,8 @@ public partial class SettingsView : UserControl, IRefreshable
 
     private void StockModeChanged(object sender, RoutedEventArgs e)
     {
+        // mode_v1 goes to the server, so the first fill must not send it back.
+        if (!_ready) return;
         // A ticked box stores accountWithInventory and an unticked one stores accountOnly; these
         // are the only two values written.
         App.Db.SetSetting("mode_v1",
@@ -1334,7 +1339,8 @@ public partial class SettingsView : UserControl, IRefreshable
                 : $"Connected as {_shopEmail} · {session.Role} at {session.ShopName}";
         // Disconnect is offered only when there is no signed-in session.
         CloudDisconnectButton.Visibility = session == null ? Visibility.Visible : Visibility.Collapsed;
-        var last = App.Db.GetSetting("last_pushed_at_v1");
+        // The cloud counter leaves its own mark at every exchange; last_pushed_at_v1 is the full sync's.
+        var last = App.Db.GetSetting("last_pushed_at_v1") ?? App.Db.GetSetting(CloudKeys.PushedThrough);
         // A stamp with Z or an offset is already parsed to local time; one without is taken as UTC
         // by ToLocalTime. A missing or unparseable stamp reads Not synced yet.
         CloudLastText.Text = DateTime.TryParse(last, out var when)
