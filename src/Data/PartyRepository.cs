@@ -1,5 +1,5 @@
 /*
- * The shop's customers and suppliers, on the parties table.
+ * The shop's customers and suppliers, on the parties table, and what each still owes on its bills.
  */
 using IxroVio.Models;
 using Microsoft.Data.Sqlite;
@@ -67,6 +67,22 @@ public sealed class PartyRepository
         Fill(cmd, clean, kind, phone, address, gstin);
         cmd.ExecuteNonQuery();
         w.Commit();
+    }
+
+    /// <summary>
+    /// What each party still owes on its standing bills, by party id: the open part of every
+    /// confirmed sale. A party owing nothing is not in it.
+    /// </summary>
+    public Dictionary<int, double> Owed()
+    {
+        var owed = new Dictionary<int, double>();
+        using var cmd = _db.Command(
+            "SELECT party_id, SUM(total - paid_amount) FROM sales " +
+            "WHERE party_id IS NOT NULL AND status = $status AND paid_amount < total GROUP BY party_id");
+        cmd.Parameters.AddWithValue("$status", DocStatus.Confirmed.Name());
+        using var r = cmd.ExecuteReader();
+        while (r.Read()) owed[r.GetInt32(0)] = Math.Round(r.GetDouble(1), 2);
+        return owed;
     }
 
     private static void Fill(SqliteCommand cmd, string name, PartyKind kind, string phone, string address, string? gstin)

@@ -13,8 +13,8 @@ public enum DocStatus { Confirmed, Cancelled }
 /// <summary>Whether the prices typed carry the tax already or have it added on top.</summary>
 public enum TaxMode { Exclusive, Inclusive }
 
-/// <summary>What a category groups; the shop's own stock groups are Product.</summary>
-public enum CategoryKind { Product }
+/// <summary>What a category groups; the shop's own stock groups are Product, money in and out are Expense.</summary>
+public enum CategoryKind { Product, Expense }
 
 /// <summary>Which way money went: an expense, or cash taken in or paid out.</summary>
 public enum MoneyDirection { MoneyOut, CashIn, CashOut }
