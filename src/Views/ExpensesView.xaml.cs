@@ -44,11 +44,15 @@ public partial class ExpensesView : UserControl, IRefreshable
         if (!mayOut && mayIn) InRadio.IsChecked = true;
         if (!mayIn && mayOut) OutRadio.IsChecked = true;
 
+        // A refresh after a pull keeps what was being typed: the category text and the party.
+        var typed = CategoryBox.Text;
         LoadCategories();
+        CategoryBox.Text = typed;
+        var partyId = (PartyBox.SelectedItem as ComboBoxItem)?.Tag as int?;
         var parties = new List<ComboBoxItem> { new() { Content = "No party", Tag = null } };
         parties.AddRange(new PartyRepository(App.Db).List().Select(p => new ComboBoxItem { Content = p.Name, Tag = p.Id }));
         PartyBox.ItemsSource = parties;
-        PartyBox.SelectedIndex = 0;
+        PartyBox.SelectedItem = parties.FirstOrDefault(p => p.Tag as int? == partyId) ?? parties[0];
         Load();
     }
 
@@ -124,6 +128,7 @@ public partial class ExpensesView : UserControl, IRefreshable
 
         AmountBox.Text = NoteBox.Text = string.Empty;
         LoadCategories();
+        PartyBox.SelectedIndex = 0;
         Load();
         Say($"Saved {amount:0.00} {(direction == MoneyDirection.CashIn ? "in" : "out")} under {typed}.", ok: true);
     }
