@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using IxroVio.Cloud;
 using IxroVio.Data;
 using IxroVio.Models;
+using IxroVio.Services;
 
 namespace IxroVio.Views;
 
@@ -104,10 +105,12 @@ public partial class ReturnsView : UserControl, IRefreshable
 
     /// <summary>
     /// The money the returned quantity is worth, tax included: the rate plus the line's tax per
-    /// piece. 2 of a line of 4 at 100 with 72 tax is 2 × (100 + 18) = 236.
+    /// piece. 2 of a line of 4 at 100 with 72 tax is 2 × (100 + 18) = 236. Where prices are typed
+    /// with the tax inside them, the rate already carries it.
     /// </summary>
     private static double LineTotal(ReturnableLine line, double qty) =>
-        Math.Round(qty * (line.Rate + (line.Qty == 0 ? 0 : line.TaxAmount / line.Qty)), 2);
+        Math.Round(qty * (line.Rate + (line.Qty == 0 || TaxModeExtensions.FromName(App.Db.GetSetting("tax_mode_v1")) == TaxMode.Inclusive
+            ? 0 : line.TaxAmount / line.Qty)), 2);
 
     private void SaveReturn(object sender, RoutedEventArgs e)
     {
