@@ -47,7 +47,7 @@ public sealed class AppDatabase : IDisposable
     /// </summary>
     public static string DefaultPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "LorrevanCloud", "no-books-here.sqlite");
+        Edition.DataFolder, Edition.DatabaseFile);
 
     public static AppDatabase Open(string? path = null)
     {

@@ -77,14 +77,8 @@ public partial class SettingsView : UserControl, IRefreshable
         CloudBackupButton.Visibility = Visibility.Collapsed;
         // The records note starts collapsed in the markup and is switched on here.
         CloudBooksNote.Visibility = Visibility.Visible;
-        CloudBooksText.Text =
-            "Your shop's records are kept on our server, and nowhere on this computer. Every bill "
-            + "is saved there as you make it; the counter reads them from the server each time it "
-            + "opens.";
-        CloudSignalText.Text =
-            ("Without the internet this counter can be read but not billed on. The bill number "
-             + "comes from the server, so a bill written here with no signal would be a bill "
-             + "nobody else can see.").ToUpperInvariant();
+        CloudBooksText.Text = Edition.WhereTheRecordsAre;
+        CloudSignalText.Text = Edition.WhenTheSignalIsGone.ToUpperInvariant();
         // The prefix belongs to the whole shop and only the server can set it, so the
         // box is shown whenever the server is numbering bills — which is now always.
         CloudPrefixPanel.Visibility = Visibility.Visible;
