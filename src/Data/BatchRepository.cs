@@ -51,4 +51,23 @@ public sealed class BatchRepository
         cmd.Parameters.AddWithValue("$product", productId);
         return cmd.ExecuteScalar() is long id ? (int)id : null;
     }
+
+    /// <summary>
+    /// The product's batches that still hold stock, for the counter to pick from: the one that
+    /// expires first leads, in the order SoonestToExpire takes them.
+    /// </summary>
+    public List<BatchStock> InStock(int productId)
+    {
+        var list = new List<BatchStock>();
+        using var cmd = _db.Command(
+            "SELECT b.id, b.batch_no, b.expiry_date, SUM(m.qty_base) FROM stock_batches b JOIN stock_moves m ON m.batch_id = b.id " +
+            "WHERE b.product_id = $product GROUP BY b.id HAVING SUM(m.qty_base) > 0 " +
+            "ORDER BY b.expiry_date IS NULL, b.expiry_date, b.id");
+        cmd.Parameters.AddWithValue("$product", productId);
+        using var r = cmd.ExecuteReader();
+        while (r.Read())
+            list.Add(new BatchStock(r.GetInt32(0), r.GetString(1),
+                r.IsDBNull(2) ? null : Clock.ToLocal(r.GetInt64(2)), r.GetDouble(3)));
+        return list;
+    }
 }
