@@ -99,6 +99,7 @@ public partial class BillingView : UserControl, IRefreshable
     /// <summary>Shows the bill as it will print, with the number it is waiting for.</summary>
     public void PreviewShortcut()
     {
+        if (LinesGrid.SelectedItem is DraftLine && !ApplyLine()) return;
         if (_lines.Count == 0) { Say("Add an item first.", ok: false); return; }
         if (!ReadDiscount(out var discount) || !ReadPaid(discount, out var paid)) return;
         var number = _editing?.InvoiceNo ?? new SaleRepository(App.Db).NextNumberLabel();
@@ -234,6 +235,8 @@ public partial class BillingView : UserControl, IRefreshable
         SearchBox.Text = "";
         ShowBill();
         LinesGrid.SelectedItem = line;
+        // The same line picked again raises no change, so its boxes are filled here.
+        ShowLine();
         // A typed rate is asked for at once; otherwise the quantity.
         var box = _pricing == PricingMode.Typed ? RateBox : QtyBox;
         box.Focus();
@@ -282,7 +285,10 @@ public partial class BillingView : UserControl, IRefreshable
 
     // ─── The line picked ───────────────────────────────────
 
-    private void LinePicked(object sender, SelectionChangedEventArgs e)
+    private void LinePicked(object sender, SelectionChangedEventArgs e) => ShowLine();
+
+    /// <summary>Fills the boxes from the picked line, so they always say what the line holds.</summary>
+    private void ShowLine()
     {
         LinePanel.IsEnabled = LinesGrid.SelectedItem is DraftLine;
         if (LinesGrid.SelectedItem is not DraftLine line) return;
@@ -368,7 +374,7 @@ public partial class BillingView : UserControl, IRefreshable
         var picked = LinesGrid.SelectedItem;
         LinesGrid.Items.Refresh();
         if (picked != null && _lines.Contains(picked)) LinesGrid.SelectedItem = picked;
-        LinePanel.IsEnabled = LinesGrid.SelectedItem is DraftLine;
+        ShowLine();
         NumberText.Text = _editing != null
             ? "Correcting bill " + _editing.InvoiceNo
             : "Next bill: " + new SaleRepository(App.Db).NextNumberLabel();
@@ -421,6 +427,8 @@ public partial class BillingView : UserControl, IRefreshable
     private async Task SaveAsync(bool print)
     {
         if (_saving) return;
+        // What is typed in the line's boxes counts, even without Enter.
+        if (LinesGrid.SelectedItem is DraftLine && !ApplyLine()) return;
         if (_lines.Count == 0) { Say("Add an item first.", ok: false); return; }
         if (_lines.FirstOrDefault(l => l.Rate == 0 && _pricing == PricingMode.Typed) is { } unpriced)
         {
