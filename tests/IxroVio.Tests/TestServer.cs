@@ -30,4 +30,7 @@ public sealed class TestServer : IAsyncDisposable
         await _app.StopAsync();
         await _app.DisposeAsync();
     }
+
+    /// <summary>The shops the stand-in keeps, so a test can make one.</summary>
+    public CloudServer.ServerData Data => (CloudServer.ServerData)_app.Services.GetService(typeof(CloudServer.ServerData))!;
 }
