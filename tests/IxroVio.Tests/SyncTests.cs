@@ -147,6 +147,25 @@ public class SyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task EachFirmNumbersItsBillsInItsOwnSeries()
+    {
+        using var db = Counter();
+        var api = new ShopApiClient(db);
+        Assert.True((await api.PostAsync("/api/web/firms", new { name = "Kachha Side", kind = "NonGst", prefix = "ka" })).Ok);
+        Assert.Equal("Another firm already numbers its bills KA-.", (await api.PostAsync("/api/web/firms", new { name = "Again", kind = "Gst", prefix = "KA-" })).Error);
+        var main = ((JsonArray)(await api.GetAsync("/api/web/firms")).Body!).Single(f => (bool)f!["isDefault"]!)!;
+        Assert.Equal("SHA-", (string)(await api.PostAsync($"/api/web/firms/{main["id"]}/prefix", new { prefix = "sha" })).Body!["prefix"]!);
+
+        Wire(db);
+        await Pull(db);
+        var kachha = new StoreRepository(db).All().Single(s => s.Kind == StoreKind.NonGst);
+        var (unit, product) = Stocked(db);
+        var sales = new SaleRepository(db);
+        Assert.Equal("KA-0001", sales.ById(await sales.CreateAsync(Two(unit, product), PaymentMode.Cash, storeSyncId: kachha.SyncId))!.InvoiceNo);
+        Assert.Equal("SHA-0001", sales.ById(await sales.CreateAsync(Two(unit, product), PaymentMode.Cash))!.InvoiceNo);
+    }
+
+    [Fact]
     public async Task ASaveWithNoLineToTheServerIsRefusedAndLeavesNothing()
     {
         using var db = Counter("http://127.0.0.1:1");
