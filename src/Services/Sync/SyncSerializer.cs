@@ -98,22 +98,8 @@ public sealed class SyncSerializer
         long latest = since ?? 0;
         foreach (var table in Sent)
         {
-            var changed = since is null ? "1 = 1" : "t.updated_at > $since";
-            if (table.Children is { } nested)
-            {
-                // A changed line or move brings its parent, since the parent goes up with all of them.
-                changed += $" OR EXISTS (SELECT 1 FROM {nested.Items.Name} c WHERE c.{nested.ItemParent} = t.id AND c.updated_at > $since)" +
-                           $" OR EXISTS (SELECT 1 FROM stock_moves m WHERE m.ref_table = '{table.Name}' AND m.ref_id = t.id AND m.updated_at > $since)";
-                if (since is null) changed = "1 = 1";
-            }
-            if (table == Moves)
-            {
-                // A move that belongs to a bill or a purchase travels inside it.
-                changed = $"({changed}) AND NOT (COALESCE(t.ref_table, '') IN ('sales', 'purchases') AND t.ref_id IS NOT NULL)";
-            }
-
             var rows = new JsonArray();
-            foreach (var row in Read(table, changed, cmd => cmd.Parameters.AddWithValue("$since", since ?? 0)))
+            foreach (var row in Read(table, Changed(table, since), cmd => cmd.Parameters.AddWithValue("$since", since ?? 0)))
             {
                 latest = Math.Max(latest, row["updatedAt"]?.GetValue<long>() ?? 0);
                 rows.Add(row);
@@ -123,6 +109,22 @@ public sealed class SyncSerializer
 
         payload["highWaterMark"] = latest > 0 ? Iso(latest) : null;
         return payload;
+    }
+
+    /// <summary>Which rows of a table count as changed after since; with none, every row does.</summary>
+    private static string Changed(Table table, long? since)
+    {
+        var changed = since is null ? "1 = 1" : "t.updated_at > $since";
+        if (since is not null && table.Children is { } nested)
+        {
+            // A changed line or move brings its parent, since the parent goes up with all of them.
+            changed += $" OR EXISTS (SELECT 1 FROM {nested.Items.Name} c WHERE c.{nested.ItemParent} = t.id AND c.updated_at > $since)" +
+                       $" OR EXISTS (SELECT 1 FROM stock_moves m WHERE m.ref_table = '{table.Name}' AND m.ref_id = t.id AND m.updated_at > $since)";
+        }
+        // A move that belongs to a bill or a purchase travels inside it.
+        return ReferenceEquals(table, Moves)
+            ? $"({changed}) AND NOT (COALESCE(t.ref_table, '') IN ('sales', 'purchases') AND t.ref_id IS NOT NULL)"
+            : changed;
     }
 
     /// <summary>The row this book holds under a sync id, built as Collect builds it; null when there is none.</summary>
@@ -151,10 +153,11 @@ public sealed class SyncSerializer
         return found.Select(f => f.row).ToList();
     }
 
-    private JsonArray Children(Table table, string where, long parent)
+    /// <summary>The lines or moves of one parent, in the order <paramref name="whereAndOrder"/> gives.</summary>
+    private JsonArray Children(Table table, string whereAndOrder, long parent)
     {
         var rows = new JsonArray();
-        using var cmd = _db.Command($"SELECT t.id, {Columns(table)} FROM {table.Name} t WHERE {where}");
+        using var cmd = _db.Command($"SELECT t.id, {Columns(table)} FROM {table.Name} t WHERE {whereAndOrder}");
         cmd.Parameters.AddWithValue("$parent", parent);
         using var r = cmd.ExecuteReader();
         while (r.Read()) rows.Add(Row(table, r));
