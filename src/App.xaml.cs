@@ -1,9 +1,13 @@
 /*
  * The program's start. Opens the edition book, asks for a sign-in when nobody is signed in, joins
- * the shop's server, then opens Setup for a shop with no name yet or else the main window.
+ * the shop's server, then opens Setup for a shop with no name yet or else the main window. Signing
+ * in (here or again from the main window) runs OpenTheShopAsync from the sign-in window itself, so
+ * the next window is open before the old one closes.
  */
 using System.Windows;
+using IxroVio.Cloud;
 using IxroVio.Data;
+using IxroVio.Services.Activation;
 using IxroVio.Services.Sync;
 
 namespace IxroVio;
@@ -13,8 +17,52 @@ public partial class App : Application
     /// <summary>The one cloud client and its lock, shared by manual syncs and backups.</summary>
     public static CloudSyncScheduler Sync { get; set; } = null!;
 
-    private void Starting(object sender, StartupEventArgs e)
+    private async void Starting(object sender, StartupEventArgs e)
     {
         Db = AppDatabase.OpenForEdition();
+        // Points the account server elsewhere (the stand-in) for this run only; the machine file
+        // keeps the product's own address.
+        if (Environment.GetEnvironmentVariable("IXROVIO_ACCOUNT_URL") is { Length: > 0 } account)
+            Db.WriteSettingQuietly("account_url_v1", account);
+
+        Session = ShopSessionStore.Read(Db);
+        if (Session == null)
+        {
+            // The sign-in window opens the next window itself once signed in.
+            var login = new SignInWindow();
+            login.ShowDialog();
+            if (!login.SignedIn) Shutdown();
+            return;
+        }
+        await OpenTheShopAsync();
+    }
+
+    /// <summary>
+    /// Joins the shop's server as the stored session and connection say, then opens Setup for a
+    /// shop with no name yet, or else the main window. The new window becomes the main one, and
+    /// closing it ends the program.
+    /// </summary>
+    internal static async Task OpenTheShopAsync()
+    {
+        Session = ShopSessionStore.Read(Db);
+        CloudCounter.Start(Db, new CloudClient(Db));
+        var api = new ShopApiClient(Db);
+        ShopSettingsSync.Wire(Db, api);
+        Sync?.Dispose();
+        Sync = new CloudSyncScheduler(Db);
+        try
+        {
+            // The shop's name comes with the settings: without it every shop would look new.
+            await ShopSettingsSync.PullAsync(Db, api);
+        }
+        catch (Exception ex)
+        {
+            Log("Reading the shop's settings at the start", ex);
+        }
+
+        Window next = string.IsNullOrWhiteSpace(new ShopRepository(Db).Get().Name) ? new SetupWindow() : new MainWindow();
+        Current.MainWindow = next;
+        Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
+        next.Show();
     }
 }

@@ -9,7 +9,9 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using IxroVio.Cloud;
 using IxroVio.Data;
+using IxroVio.Services.Activation;
 
 namespace IxroVio;
 
@@ -51,7 +53,7 @@ public partial class SetupWindow : Window
         _pack = StarterPacks.All.FirstOrDefault(p => p.Pack == code);
     }
 
-    private void Done(object sender, RoutedEventArgs e)
+    private async void Done(object sender, RoutedEventArgs e)
     {
         var name = ShopName.Text.Trim();
         if (name.Length == 0)
@@ -72,9 +74,14 @@ public partial class SetupWindow : Window
         MainWindow window;
         try
         {
+            // The shop's details go to the server first, as Settings saves them: the books are read
+            // afresh from it at each start, so a name kept only here would be gone at the next.
+            var shop = new Shop(0, name, OwnerName.Text, Phone.Text, "", "", null);
+            if (await ShopSettingsSync.SaveProfileAsync(new ShopApiClient(App.Db), shop) is { } refused)
+                throw new InvalidOperationException(refused);
             App.Db.SetSetting("mode_v1", AccountsOnly.IsChecked == true ? "accountOnly" : "accountWithInventory");
             // Only the shop name is trimmed; owner name and phone are saved as typed.
-            new ShopRepository(App.Db).Save(new Shop(0, name, OwnerName.Text, Phone.Text, "", "", null));
+            new ShopRepository(App.Db).Save(shop);
 
             if (_pack != null)
                 StarterPacks.Seed(App.Db, _pack, AccountsOnly.IsChecked != true);

@@ -8,4 +8,7 @@ public sealed class ServerData
 
     /// <summary>Whether a shop has this key.</summary>
     public bool HasShop(string key) => throw new NotImplementedException();
+
+    /// <summary>The shop's name, or null when no shop has this key.</summary>
+    public string? ShopName(string key) => throw new NotImplementedException();
 }
