@@ -99,7 +99,7 @@ public class StartTests
             await account.RecheckAsync(true);
             Assert.Equal(new Entitlement("Counter plan", null, true), account.Current());
 
-            // Signing in again forgets the plan stored for the earlier sign-in.
+            // Signing out forgets the plan stored for this sign-in.
             account.SignOut();
             Assert.False(account.Current().CanBill);
         }
