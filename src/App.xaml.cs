@@ -19,12 +19,7 @@ public partial class App : Application
 
     private async void Starting(object sender, StartupEventArgs e)
     {
-        Db = AppDatabase.OpenForEdition();
-        // Points the account server elsewhere (the stand-in) for this run only; the machine file
-        // keeps the product's own address.
-        if (Environment.GetEnvironmentVariable("IXROVIO_ACCOUNT_URL") is { Length: > 0 } account)
-            Db.WriteSettingQuietly("account_url_v1", account);
-
+        Db = OpenBook();
         Session = ShopSessionStore.Read(Db);
         if (Session == null)
         {
@@ -44,6 +39,9 @@ public partial class App : Application
     /// </summary>
     internal static async Task OpenTheShopAsync()
     {
+        // Signing in again in the same run starts from a fresh book, so one shop's rows never
+        // reach another's; the session and connection come back from the machine file.
+        if (CloudCounter.Current != null) Db = OpenBook();
         Session = ShopSessionStore.Read(Db);
         CloudCounter.Start(Db, new CloudClient(Db));
         var api = new ShopApiClient(Db);
@@ -64,5 +62,27 @@ public partial class App : Application
         Current.MainWindow = next;
         Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
         next.Show();
+    }
+
+    /// <summary>The edition book, with the account server's address for this run.</summary>
+    private static AppDatabase OpenBook()
+    {
+        var db = AppDatabase.OpenForEdition();
+        // Points the account server elsewhere (the stand-in) for this run only; the machine file
+        // keeps the product's own address.
+        if (Environment.GetEnvironmentVariable("IXROVIO_ACCOUNT_URL") is { Length: > 0 } account)
+            db.WriteSettingQuietly("account_url_v1", account);
+        return db;
+    }
+
+    /// <summary>
+    /// A save the server did not take throws NotSavedException wherever it was made; its message
+    /// is the one worth showing, and the counter goes on.
+    /// </summary>
+    private void Unhandled(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+    {
+        if (e.Exception is not NotSavedException refused) return;
+        MessageBox.Show(refused.Message, "Not saved", MessageBoxButton.OK, MessageBoxImage.Warning);
+        e.Handled = true;
     }
 }

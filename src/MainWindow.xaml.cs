@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        Title = "Valvidor Retail OS Cloud";
+        Title = Edition.Product;
         // Billing is the one page MayOpen allows in every case, including counter mode, so this
         // first Show always lands.
         Show("billing");

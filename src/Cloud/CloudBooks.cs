@@ -70,7 +70,7 @@ internal static class CloudBooks
 
         // A push is the changes, not the whole file. Back one second from the last
         // push, and never later than now.
-        var since = SyncSerializer.FromIso(Blank(db.GetSetting("cloud_pushed_through_v1"))) is { } last
+        var since = SyncSerializer.FromIso(Blank(db.GetSetting(CloudKeys.PushedThrough))) is { } last
             ? Math.Min(last, Clock.Now()) - 1
             : (long?)null;
         // since is the push mark clamped to now, less one. A mark of 1000 gives 999, and a mark
@@ -291,7 +291,7 @@ internal static class CloudBooks
     {
         var now = Clock.Now();
         // The push mark is set to now before collecting, and the next push steps back one from it.
-        db.SetSetting("cloud_pushed_through_v1", SyncSerializer.Iso(now));
+        db.SetSetting(CloudKeys.PushedThrough, SyncSerializer.Iso(now));
 
         // The fingerprint of what was just sent, by entry and sync id.
         var sent = new Dictionary<string, string>();
