@@ -108,7 +108,8 @@ public sealed class ActivationService
             return;
         }
         plan["checkedAt"] = Clock.Now();
-        _db.SetSetting(PlanKey, plan.ToJsonString());
+        // Kept for this run only, never in the machine file: each start asks the server afresh.
+        _db.WriteSettingQuietly(PlanKey, plan.ToJsonString());
     }
 
     /// <summary>What the stored plan allows. No stored answer, or an unpaid one, refuses new bills.</summary>
