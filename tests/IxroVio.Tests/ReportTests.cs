@@ -1,3 +1,7 @@
+/*
+ * The Reports screen's jobs through ReportRepository: the period's summary, the items sold and
+ * the batches near or past their expiry.
+ */
 using IxroVio.Data;
 using IxroVio.Models;
 using Xunit;

@@ -1,3 +1,7 @@
+/*
+ * Saves reaching the stand-in server and the books coming back from it: bill numbers, a second
+ * counter's pull, refused and lost saves, shared settings and the cloud client's calls.
+ */
 using System.Text.Json.Nodes;
 using IxroVio.Cloud;
 using IxroVio.Data;
