@@ -73,6 +73,7 @@ public partial class BillingView : UserControl, IRefreshable
 
         ShowStore();
         ShowFound();
+        ShowToday();
         ShowBill();
     }
 
@@ -381,6 +382,14 @@ public partial class BillingView : UserControl, IRefreshable
         ShowTotals();
     }
 
+    /// <summary>Today's takings, which counter mode keeps off the counter.</summary>
+    private void ShowToday()
+    {
+        var (billed, paid, due, bills) = new SaleRepository(App.Db).Today();
+        TodayText.Visibility = Shown(App.Session != null || !App.Db.GetFlag("staff_mode_on_v1"));
+        TodayText.Text = $"Today: {bills} bill{(bills == 1 ? "" : "s")} · ₹{billed:F2} billed · ₹{paid:F2} paid · ₹{due:F2} due";
+    }
+
     private void ShowTotals()
     {
         double.TryParse(BillDiscountBox.Text.Trim(), out var discount);
@@ -416,6 +425,7 @@ public partial class BillingView : UserControl, IRefreshable
     {
         StartAgain();
         ShowStore();
+        ShowToday();
         ShowBill();
         SaidBox.Visibility = Visibility.Collapsed;
     }
@@ -477,6 +487,7 @@ public partial class BillingView : UserControl, IRefreshable
         }
         StartAgain();
         ShowStore();
+        ShowToday();
         ShowBill();
         Say(notPrinted == null ? said : said + " It did not print: " + notPrinted, ok: notPrinted == null);
         FocusSearchShortcut();
