@@ -67,6 +67,13 @@ public static class SyncRoutes
             {
                 // An empty value is kept as empty: every counter reads it as the setting removed.
                 foreach (var (key, value) in values) s.Settings[key] = value?.ToString() ?? "";
+                // The first firm is made at sign-in, before the shop has a name; naming the shop names it.
+                var first = s.DefaultFirm;
+                if (string.IsNullOrWhiteSpace((string?)first["name"]) && s.Name.Length > 0)
+                {
+                    first["name"] = s.Name;
+                    s.Keep("stores", (string)first["syncId"]!, first);
+                }
                 return Results.Json(new { values = new Dictionary<string, string>(s.Settings) });
             });
         }));
