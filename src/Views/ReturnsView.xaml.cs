@@ -64,7 +64,10 @@ public partial class ReturnsView : UserControl, IRefreshable
 
     private void DirectionChanged(object sender, RoutedEventArgs e)
     {
-        if (!_filling && DocGrid != null) LoadDocs();
+        if (_filling || DocGrid == null) return;
+        // A sale and a purchase can share an id: the pick does not carry across.
+        DocGrid.SelectedItem = null;
+        LoadDocs();
     }
 
     private void LoadDocs()
@@ -148,6 +151,12 @@ public partial class ReturnsView : UserControl, IRefreshable
         var settlement = CashBox.IsChecked == true ? ReturnSettlement.Cash
             : BankBox.IsChecked == true ? ReturnSettlement.Bank
             : ReturnSettlement.OffBalance;
+        // Only what is still owed can come off it; more would be booked nowhere.
+        if (settlement == ReturnSettlement.OffBalance && lines.Sum(l => l.Total) > doc.Open + 0.005)
+        {
+            Say($"Only ₹{Math.Max(doc.Open, 0):F2} is still owed on {doc.No}. Settle this return in cash or by bank.", ok: false);
+            return;
+        }
         try
         {
             _returns.Save(Direction, doc, doc.PartyId, lines, settlement);
@@ -161,7 +170,7 @@ public partial class ReturnsView : UserControl, IRefreshable
         var total = lines.Sum(l => l.Total);
         LoadDocs();
         Say(settlement == ReturnSettlement.OffBalance
-                ? $"Saved. ₹{Math.Min(total, doc.Open):F2} comes off what is owed on {doc.No}."
+                ? $"Saved. ₹{total:F2} comes off what is owed on {doc.No}."
                 : $"Saved. ₹{total:F2} {(Direction == ReturnDirection.FromCustomer ? "paid back" : "taken back")} "
                   + (settlement == ReturnSettlement.Cash ? "in cash." : "by bank."),
             ok: true);
