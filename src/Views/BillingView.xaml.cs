@@ -205,7 +205,7 @@ public partial class BillingView : UserControl, IRefreshable
             ?? (int.TryParse(text, out var itemNo) ? new ProductRepository(App.Db).ByItemNo(itemNo) : null);
         var item = _products.FirstOrDefault(p => p.Product.Id == exact?.Id) ?? FoundList.SelectedItem as ProductWithStock;
         if (item == null) { Say("Nothing in the shop goes by \"" + text + "\".", ok: false); return; }
-        AddItem(item);
+        AddItem(item, scanned: true);
     }
 
     private void FoundKeyDown(object sender, KeyEventArgs e)
@@ -224,7 +224,7 @@ public partial class BillingView : UserControl, IRefreshable
     /// Adds one of the item. The same item again adds to its line, unless every line's rate is
     /// typed, when each is a line of its own.
     /// </summary>
-    private void AddItem(ProductWithStock item)
+    private void AddItem(ProductWithStock item, bool scanned = false)
     {
         var line = _pricing == PricingMode.Typed ? null : _lines.FirstOrDefault(l => l.Product.Id == item.Product.Id);
         if (line != null) line.Qty += 1;
@@ -238,8 +238,9 @@ public partial class BillingView : UserControl, IRefreshable
         LinesGrid.SelectedItem = line;
         // The same line picked again raises no change, so its boxes are filled here.
         ShowLine();
-        // A typed rate is asked for at once; otherwise the quantity.
-        var box = _pricing == PricingMode.Typed ? RateBox : QtyBox;
+        // A typed rate is asked for at once; after a scan the next scan, or it would land in the
+        // quantity; otherwise the quantity.
+        var box = _pricing == PricingMode.Typed ? RateBox : scanned ? SearchBox : QtyBox;
         box.Focus();
         box.SelectAll();
     }
@@ -378,7 +379,8 @@ public partial class BillingView : UserControl, IRefreshable
         ShowLine();
         NumberText.Text = _editing != null
             ? "Correcting bill " + _editing.InvoiceNo
-            : "Next bill: " + new SaleRepository(App.Db).NextNumberLabel();
+            : "Next bill: " + (new StoreRepository(App.Db).Current() is { Prefix.Length: > 0 } firm
+                ? firm.Prefix + "…" : new SaleRepository(App.Db).NextNumberLabel());
         ShowTotals();
     }
 
@@ -454,6 +456,8 @@ public partial class BillingView : UserControl, IRefreshable
         }
 
         var sales = new SaleRepository(App.Db);
+        // Cash handed over beyond the bill is change given back, not money kept.
+        var kept = Math.Min(paid, BillTotals.Of(_lines, discount).Total);
         var mode = PaymentBox.SelectedIndex == 1 ? PaymentMode.Bank : PaymentMode.Cash;
         var party = (CustomerBox.SelectedItem as Party)?.Id;
         int saleId;
@@ -462,12 +466,12 @@ public partial class BillingView : UserControl, IRefreshable
         {
             if (_editing != null)
             {
-                sales.Edit(_editing.Id, _lines, mode, party, discount, paid, _editing.Note);
+                sales.Edit(_editing.Id, _lines, mode, party, discount, kept, _editing.Note);
                 saleId = _editing.Id;
             }
             else
             {
-                saleId = await sales.CreateAsync(_lines, mode, party, discount, paid,
+                saleId = await sales.CreateAsync(_lines, mode, party, discount, kept,
                     storeSyncId: new StoreRepository(App.Db).Current()?.SyncId, saleSyncId: _saleSyncId);
             }
         }

@@ -78,8 +78,9 @@ public static class ThermalPrinter
             Background = Brushes.White,
             Foreground = Brushes.Black,
             FontFamily = new FontFamily("Courier New"),
-            // Courier New is 0.6 of its size wide, so this many columns just fill the printable width.
-            FontSize = inner / (BillText.Columns(widthMm) * 0.6),
+            // Courier New is a hair over 0.6 of its size wide; sized at 0.61 this many columns fill
+            // the printable width without a full line wrapping.
+            FontSize = inner / (BillText.Columns(widthMm) * 0.61),
             TextAlignment = TextAlignment.Left,
         };
         var paragraph = new Paragraph { Margin = new Thickness(0) };
