@@ -48,17 +48,20 @@ public partial class App : Application
         ShopSettingsSync.Wire(Db, api);
         Sync?.Dispose();
         Sync = new CloudSyncScheduler(Db);
+        var heard = false;
         try
         {
             // The shop's name comes with the settings: without it every shop would look new.
-            await ShopSettingsSync.PullAsync(Db, api);
+            heard = await ShopSettingsSync.PullAsync(Db, api);
         }
         catch (Exception ex)
         {
             Log("Reading the shop's settings at the start", ex);
         }
 
-        Window next = string.IsNullOrWhiteSpace(new ShopRepository(Db).Get().Name) ? new SetupWindow() : new MainWindow();
+        // Only a shop the server says has no name is new; one not heard from opens as it is, and
+        // the main window says the line is down.
+        Window next = heard && string.IsNullOrWhiteSpace(new ShopRepository(Db).Get().Name) ? new SetupWindow() : new MainWindow();
         Current.MainWindow = next;
         Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
         next.Show();

@@ -12,11 +12,12 @@ public static class MachineFile
 {
     /// <summary>
     /// The marks that describe the books this counter last held. The books are read afresh from the
-    /// server at each start, so these are not brought back.
+    /// server at each start, so these are not brought back; nor is the plan, which each start asks
+    /// the server for.
     /// </summary>
     private static readonly HashSet<string> NotBroughtBack = new(StringComparer.Ordinal)
     {
-        "last_pulled_at_v1", "cloud_pushed_through_v1",
+        "last_pulled_at_v1", "cloud_pushed_through_v1", "plan_v1",
     };
 
     private static readonly object Lock = new();

@@ -84,7 +84,7 @@ public static class AccountRoutes
     }
 
     private static AccountLogin? Owner(AccountBook book, HttpRequest request)
-        => book.Holder(Token(request)) is { IsOwner: true } owner ? owner : null;
+        => book.Holder(Token(request)) is { } owner && (owner.IsOwner || owner.Permissions.Contains("staff.manage")) ? owner : null;
 
     private static IResult NotSignedIn()
         => Results.Json(new { error = "This computer is not signed in. Sign in again." }, statusCode: 401);

@@ -70,12 +70,15 @@ public class BookTests
         {
             first.SetSetting("printer_width_v1", "80");
             first.SetSetting("last_pulled_at_v1", "2026-01-01T00:00:00Z");
+            // A plan answer in the file is never taken: each start asks the server.
+            MachineFile.Remember("plan_v1", "{\"paid\":true}");
             first.SetSetting("device_letter_v1", "B");
             first.DeleteSetting("device_letter_v1");
         }
         using var again = AppDatabase.OpenForEdition();
         Assert.Equal("80", again.GetSetting("printer_width_v1"));
         Assert.Null(again.GetSetting("last_pulled_at_v1"));
+        Assert.Null(again.GetSetting("plan_v1"));
         Assert.Null(again.GetSetting("device_letter_v1"));
         Assert.Equal(0, again.RecordCount());
     }

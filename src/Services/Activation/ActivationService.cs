@@ -11,6 +11,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using IxroVio.Cloud;
 using IxroVio.Data;
 using IxroVio.Services.Sync;
 
@@ -89,6 +90,8 @@ public sealed class ActivationService
         ShopSessionStore.Clear(_db);
         using (var cloud = new CloudClient(_db)) cloud.Disconnect();
         _db.DeleteSetting(PlanKey);
+        // The shop's shared settings are its own: the next shop signed in here brings its own.
+        foreach (var key in ShopSettingsSync.Keys) MachineFile.Remember(key, null);
     }
 
     /// <summary>
