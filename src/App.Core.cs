@@ -27,6 +27,12 @@ public partial class App
     public static bool Can(string permission) =>
         Session is not { } session || session.IsOwner || session.Permissions.Contains(permission);
 
+    /// <summary>
+    /// Counter mode: staff mode is on and nobody is signed in, so only the counter-side screens
+    /// open and the takings and costs stay hidden.
+    /// </summary>
+    public static bool CounterMode => Session == null && Db.GetFlag("staff_mode_on_v1");
+
     private static readonly object LogLock = new();
 
     /// <summary>Adds a line to the log file in the edition's settings folder, with the error if there is one.</summary>

@@ -388,7 +388,7 @@ public partial class BillingView : UserControl, IRefreshable
     private void ShowToday()
     {
         var (billed, paid, due, bills) = new SaleRepository(App.Db).Today();
-        TodayText.Visibility = Shown(App.Session != null || !App.Db.GetFlag("staff_mode_on_v1"));
+        TodayText.Visibility = Shown(!App.CounterMode);
         TodayText.Text = $"Today: {bills} bill{(bills == 1 ? "" : "s")} · ₹{billed:F2} billed · ₹{paid:F2} paid · ₹{due:F2} due";
     }
 

@@ -64,8 +64,7 @@ public partial class BillsView : UserControl, IRefreshable
         // Cancelled bills are listed but not counted in what was billed.
         var billed = rows.Where(r => !r.Cancelled).Sum(r => r.Total);
         // Counter mode keeps the takings off the counter.
-        var counterMode = App.Session == null && App.Db.GetFlag("staff_mode_on_v1");
-        CountText.Text = counterMode ? $"{rows.Count} bills" : $"{rows.Count} bills · {billed:0.00} billed";
+        CountText.Text = App.CounterMode ? $"{rows.Count} bills" : $"{rows.Count} bills · {billed:0.00} billed";
     }
 
     private void CorrectBill(object sender, RoutedEventArgs e)

@@ -61,7 +61,7 @@ public partial class ProductsView : UserControl, IRefreshable
             ? Visibility.Visible : Visibility.Collapsed;
         TaxPanel.Visibility = App.Db.GetFlag("tax_on_v1") ? Visibility.Visible : Visibility.Collapsed;
         // Counter mode hides what things cost.
-        CostPanel.Visibility = CounterMode() ? Visibility.Collapsed : Visibility.Visible;
+        CostPanel.Visibility = App.CounterMode ? Visibility.Collapsed : Visibility.Visible;
 
         var picked = (ProductGrid.SelectedItem as ProductRow)?.Item.Product.Id;
         var rows = _products.ListAll(ShowArchivedBox.IsChecked == true).Select(p => new ProductRow(p)).ToList();
@@ -83,9 +83,6 @@ public partial class ProductsView : UserControl, IRefreshable
     private static bool CountsStock() => (App.Db.GetSetting("mode_v1") ?? "accountWithInventory") != "accountOnly";
 
     private static bool Shows(UIElement part) => part.Visibility == Visibility.Visible;
-
-    /// <summary>Nobody signed in with staff mode on, as MainWindow decides it.</summary>
-    private static bool CounterMode() => App.Session == null && App.Db.GetFlag("staff_mode_on_v1");
 
     private ProductRow? Picked() => ProductGrid.SelectedItem as ProductRow;
 
