@@ -41,11 +41,13 @@ public sealed class SyncSerializer
     /// </summary>
     internal sealed record Nested(Table Items, string ItemParent, Table Moves);
 
-    private static readonly Table Lines = Describe("items", "sale_items",
-        "sync_id device_id updated_at product_id>products description qty unit_id>units qty_base rate discount_amount tax_rate_pct tax_amount line_total sort_order");
+    /// <summary>A bill's lines and a purchase's lines have the same columns.</summary>
+    private const string LineColumns =
+        "sync_id device_id updated_at product_id>products description qty unit_id>units qty_base rate discount_amount tax_rate_pct tax_amount line_total sort_order";
 
-    private static readonly Table PurchaseLines = Describe("items", "purchase_items",
-        "sync_id device_id updated_at product_id>products description qty unit_id>units qty_base rate discount_amount tax_rate_pct tax_amount line_total sort_order");
+    private static readonly Table Lines = Describe("items", "sale_items", LineColumns);
+
+    private static readonly Table PurchaseLines = Describe("items", "purchase_items", LineColumns);
 
     /// <summary>The stock ledger. ref_id is not a field: it is the bill or purchase the move is nested in.</summary>
     internal static readonly Table Moves = Describe("adjustments", "stock_moves",
