@@ -84,6 +84,9 @@ public partial class MainWindow : Window
             // App.Session.
             await _activation.RecheckAsync(false);
             App.Session = ShopSessionStore.Read(App.Db);
+            // A login removed, or its place freed, leaves no session here: sign in again before
+            // any page works without one.
+            if (App.Session == null) { BackToSignIn(signOutFirst: false); return; }
             ShowPlan();
             ApplyPermissions();
             await OpenTheShopAsync();

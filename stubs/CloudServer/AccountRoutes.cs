@@ -3,7 +3,7 @@
  * Sign-in is a plain stand-in: any email with a password signs in, the first time as the owner of a
  * new shop, and a staff login signs in to its owner's shop with what the owner gave it. The answer
  * carries the session, the shop's key and this server's own address as the shop's sync address.
- * The plan is always unpaid.
+ * The plan is always unpaid, and its answer carries the login's session as it is now.
  */
 namespace CloudServer;
 
@@ -28,15 +28,7 @@ public static class AccountRoutes
             var (login, token) = book.SignIn(email, ask.Device ?? "", () => data.NewShop(""));
             return Results.Ok(new
             {
-                session = new
-                {
-                    email = login.Email,
-                    shopName = data.ShopName(login.ShopKey) ?? "",
-                    role = login.IsOwner ? "Owner" : "Staff",
-                    isOwner = login.IsOwner,
-                    permissions = login.Permissions,
-                    token,
-                },
+                session = Session(data, login, token),
                 syncUrl = $"{request.Scheme}://{request.Host}{request.PathBase}",
                 shopKey = login.ShopKey,
             });
@@ -48,10 +40,10 @@ public static class AccountRoutes
             return Results.Ok(new { });
         });
 
-        // Every plan question is answered unpaid, always.
-        app.MapGet("/api/account/plan", (HttpRequest request) => book.Holder(Token(request)) is null
+        // Every plan question is answered unpaid, always, with the login's session as it is now.
+        app.MapGet("/api/account/plan", (HttpRequest request) => book.Holder(Token(request)) is not { } login
             ? NotSignedIn()
-            : Results.Ok(new { plan = "Counter plan", paid = false }));
+            : Results.Ok(new { plan = "Counter plan", paid = false, session = Session(data, login, Token(request)) }));
 
         app.MapGet("/api/account/staff", (HttpRequest request) => Owner(book, request) is not { } owner
             ? OwnerOnly()
@@ -75,6 +67,17 @@ public static class AccountRoutes
                 : Results.NotFound(new { error = email + " is not one of this shop's staff logins." });
         });
     }
+
+    /// <summary>A login's session as sign-in and the plan give it: the shop's name and the permissions it has now.</summary>
+    private static object Session(ServerData data, AccountLogin login, string token) => new
+    {
+        email = login.Email,
+        shopName = data.ShopName(login.ShopKey) ?? "",
+        role = login.IsOwner ? "Owner" : "Staff",
+        isOwner = login.IsOwner,
+        permissions = login.Permissions,
+        token,
+    };
 
     /// <summary>The token the sign-in gave, sent back as a bearer token.</summary>
     private static string Token(HttpRequest request)

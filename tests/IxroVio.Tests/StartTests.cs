@@ -138,6 +138,29 @@ public class StartTests
     }
 
     [Fact]
+    public async Task TheRecheckBringsTheSessionAsTheServerHasIt_ARemovedLoginIsSignedOut()
+    {
+        await using var server = await TestServer.StartAsync();
+        using var owner = BookAt(server.Address);
+        var account = new ActivationService(owner);
+        Assert.Null(await account.SignInAsync("boss@recheck.test", "secret"));
+        Assert.Null(await ShopSettingsSync.SaveProfileAsync(new ShopApiClient(owner),
+            new Shop(0, "Corner Store", "Asha", "98450", "", "", null)));
+        await account.RecheckAsync(true);
+        Assert.Equal("Corner Store", ShopSessionStore.Read(owner)!.ShopName);
+
+        Assert.True((await account.AddStaffAsync("till@recheck.test", ["bill.create"])).Ok);
+        using var till = BookAt(server.Address);
+        var tillAccount = new ActivationService(till);
+        Assert.Null(await tillAccount.SignInAsync("till@recheck.test", "anything"));
+        Assert.True((await account.RemoveStaffAsync("till@recheck.test")).Ok);
+
+        await tillAccount.RecheckAsync(false);
+        Assert.Null(ShopSessionStore.Read(till));
+        Assert.False(new CloudClient(till).IsConnected);
+    }
+
+    [Fact]
     public async Task SetupsShopDetailsReachTheServerForTheNextStart()
     {
         await using var server = await TestServer.StartAsync();

@@ -2,8 +2,9 @@
  * Signs this computer in and out of the shop's account, and keeps the shop's plan. Signing in asks
  * the account server, stores the session it answers with and connects the cloud client to the
  * shop's sync address and key; signing out frees this counter's place on the server and clears
- * both. RecheckAsync asks the server for the plan and stores the answer; Current reads what is
- * stored, and anything but a paid answer refuses new bills. The staff calls are the owner's, for
+ * both. RecheckAsync asks the server for the plan and stores the answer and the session it carries,
+ * or signs out here when the server no longer knows this computer; Current reads what is stored,
+ * and anything but a paid answer refuses new bills. The staff calls are the owner's, for
  * StaffWindow. Every call carries the token the sign-in gave.
  */
 using System.Net.Http;
@@ -58,9 +59,7 @@ public sealed class ActivationService
             new { email, password, device = DeviceIdentity.Current.DeviceId }, token: null);
         if (!answer.Ok) return answer.Error;
 
-        StoredSession? session = null;
-        try { session = answer.Body?["session"]?.Deserialize<StoredSession>(ShopSessionStore.Json); }
-        catch (JsonException) { }
+        var session = SessionIn(answer.Body);
         var syncUrl = Text(answer.Body, "syncUrl");
         var shopKey = Text(answer.Body, "shopKey");
         if (session == null || syncUrl == null || shopKey == null)
@@ -87,6 +86,12 @@ public sealed class ActivationService
             if (!freed.Wait(Http.Timeout) || !freed.Result.Ok)
                 App.Log("Signing out: the server did not free this counter's place. " + (freed.IsCompleted ? freed.Result.Error : ""));
         }
+        Forget();
+    }
+
+    /// <summary>Forgets the session, the connection, the plan and the shop's shared settings here.</summary>
+    private void Forget()
+    {
         ShopSessionStore.Clear(_db);
         using (var cloud = new CloudClient(_db)) cloud.Disconnect();
         _db.DeleteSetting(PlanKey);
@@ -95,8 +100,10 @@ public sealed class ActivationService
     }
 
     /// <summary>
-    /// Asks the server for the shop's plan and stores the answer. Without force, an answer less
-    /// than an hour old stands. An answer that does not come leaves what is stored as it was.
+    /// Asks the server for the shop's plan and stores the answer, with the session it carries.
+    /// Without force, an answer less than an hour old stands. An answer that this computer is not
+    /// signed in (its login removed, or its place freed) signs it out here; an answer that does
+    /// not come leaves what is stored as it was.
     /// </summary>
     public async Task RecheckAsync(bool force)
     {
@@ -105,11 +112,20 @@ public sealed class ActivationService
             && Clock.Now() - at < (long)AskEvery.TotalSeconds) return;
 
         var answer = await SendAsync(HttpMethod.Get, "/api/account/plan", null, session.Token);
+        if (answer.SignedOut)
+        {
+            App.Log("Plan check: " + answer.Error);
+            Forget();
+            return;
+        }
         if (!answer.Ok || answer.Body is not JsonObject plan)
         {
             App.Log("Plan check: " + (answer.Error ?? "the server sent no plan."));
             return;
         }
+        // The session as the server has it now: the shop's name and the login's permissions.
+        if (SessionIn(plan) is { } now) ShopSessionStore.Save(_db, now);
+        plan.Remove("session");
         plan["checkedAt"] = Clock.Now();
         // Kept for this run only, never in the machine file: each start asks the server afresh.
         _db.WriteSettingQuietly(PlanKey, plan.ToJsonString());
@@ -150,6 +166,13 @@ public sealed class ActivationService
         catch (JsonException) { return null; }
     }
 
+    /// <summary>The session an answer carries; null when it has none that reads.</summary>
+    private static StoredSession? SessionIn(JsonNode? body)
+    {
+        try { return body?["session"]?.Deserialize<StoredSession>(ShopSessionStore.Json); }
+        catch (JsonException) { return null; }
+    }
+
     /// <summary>A string member of an answer; null when missing or blank.</summary>
     private static string? Text(JsonNode? body, string key)
         => (body as JsonObject)?[key] is JsonValue v && v.TryGetValue<string>(out var s) && !string.IsNullOrWhiteSpace(s) ? s : null;
@@ -169,7 +192,8 @@ public sealed class ActivationService
             catch (JsonException) { }
             return response.IsSuccessStatusCode
                 ? new ShopApiAnswer(true, null, json)
-                : new ShopApiAnswer(false, Text(json, "error") ?? $"The account server said no ({(int)response.StatusCode}).", json);
+                : new ShopApiAnswer(false, Text(json, "error") ?? $"The account server said no ({(int)response.StatusCode}).", json,
+                    SignedOut: response.StatusCode == System.Net.HttpStatusCode.Unauthorized);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

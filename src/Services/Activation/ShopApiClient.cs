@@ -12,8 +12,11 @@ using IxroVio.Data;
 
 namespace IxroVio.Services.Activation;
 
-/// <summary>What a call to the shop's server came back with. Body is the server's JSON, an array or an object.</summary>
-public sealed record ShopApiAnswer(bool Ok, string? Error, JsonNode? Body);
+/// <summary>
+/// What a call to the shop's server came back with. Body is the server's JSON, an array or an
+/// object. SignedOut: the account server said this computer is not signed in.
+/// </summary>
+public sealed record ShopApiAnswer(bool Ok, string? Error, JsonNode? Body, bool SignedOut = false);
 
 /// <summary>The shop's routes on its server, for the screens that read and change the shop itself.</summary>
 public sealed class ShopApiClient
