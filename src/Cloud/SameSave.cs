@@ -35,6 +35,7 @@ internal static class SameSave
     {
         ("units", "units"), ("categories", "categories"), ("parties", "parties"), ("products", "products"),
         ("batches", "stock_batches"), ("godowns", "godowns"), ("expenses", "expenses"), ("purchases", "purchases"), ("adjustments", "stock_moves"),
+        ("payments", "payments"),
     };
 
     /// <summary>Fields left out when two rows are compared as the same save.</summary>

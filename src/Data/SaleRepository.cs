@@ -514,7 +514,7 @@ public sealed class SaleRepository
         var byId = products.ListAll(true).ToDictionary(p => p.Product.Id);
         var lines = new List<DraftLine?>();
         using var cmd = _db.Command(
-            "SELECT product_id, qty, rate, discount_amount, tax_rate_pct FROM sale_items WHERE sale_id = $id ORDER BY sort_order");
+            "SELECT product_id, qty, rate, discount_amount, tax_rate_pct, line_total FROM sale_items WHERE sale_id = $id ORDER BY sort_order");
         cmd.Parameters.AddWithValue("$id", saleId);
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
@@ -536,6 +536,11 @@ public sealed class SaleRepository
                 Rate = reader.GetDouble(2),
                 DiscountAmount = reader.GetDouble(3),
                 TaxRatePct = reader.GetDouble(4),
+                // The line keeps the tax mode it was written under: a taxed line whose total is no
+                // more than its amount had the tax inside the price.
+                TaxMode = reader.GetDouble(4) > 0 && Math.Abs(reader.GetDouble(5)
+                    - (Math.Round(reader.GetDouble(1) * reader.GetDouble(2), 2) - reader.GetDouble(3))) < 0.005
+                    ? TaxMode.Inclusive : TaxMode.Exclusive,
             });
         }
         return lines;

@@ -103,7 +103,7 @@ public partial class BillingView : UserControl, IRefreshable
         if (LinesGrid.SelectedItem is DraftLine && !ApplyLine()) return;
         if (_lines.Count == 0) { Say("Add an item first.", ok: false); return; }
         if (!ReadDiscount(out var discount) || !ReadPaid(discount, out var paid)) return;
-        var number = _editing?.InvoiceNo ?? new SaleRepository(App.Db).NextNumberLabel();
+        var number = _editing?.InvoiceNo ?? NextNumber();
         var sheet = Sheet(number, _editing?.OccurredAt ?? DateTime.Now, discount, paid);
         var width = PaperWidth();
         new Window
@@ -154,12 +154,8 @@ public partial class BillingView : UserControl, IRefreshable
 
         StartAgain();
         _editing = sale;
-        var mode = TaxModeExtensions.FromName(App.Db.GetSetting("tax_mode_v1"));
-        foreach (var line in lines)
-        {
-            line!.TaxMode = mode;
-            _lines.Add(line);
-        }
+        // Each line keeps the tax mode the bill was written under, whatever the shop uses today.
+        foreach (var line in lines) _lines.Add(line!);
         CustomerBox.SelectedItem = (CustomerBox.ItemsSource as List<Party>)?.FirstOrDefault(p => p.Id == sale.PartyId);
         // The bill's discount is what the header holds beyond its lines' own.
         var billDiscount = Math.Round(sale.DiscountAmount - lines.Sum(l => l!.DiscountAmount), 2);
@@ -230,7 +226,7 @@ public partial class BillingView : UserControl, IRefreshable
         if (line != null) line.Qty += 1;
         else
         {
-            line = BillLine.For(App.Db, item, new StoreRepository(App.Db).Current());
+            line = BillLine.For(App.Db, item, Firm());
             _lines.Add(line);
         }
         SearchBox.Text = "";
@@ -379,9 +375,19 @@ public partial class BillingView : UserControl, IRefreshable
         ShowLine();
         NumberText.Text = _editing != null
             ? "Correcting bill " + _editing.InvoiceNo
-            : "Next bill: " + (new StoreRepository(App.Db).Current() is { Prefix.Length: > 0 } firm
-                ? firm.Prefix + "…" : new SaleRepository(App.Db).NextNumberLabel());
+            : "Next bill: " + NextNumber();
         ShowTotals();
+    }
+
+    /// <summary>The number a new bill waits for: its firm's prefix, else the shop's next number.</summary>
+    private static string NextNumber() => new StoreRepository(App.Db).Current() is { Prefix.Length: > 0 } firm
+        ? firm.Prefix + "…" : new SaleRepository(App.Db).NextNumberLabel();
+
+    /// <summary>The firm the bill goes out as: a corrected bill's own, else the one this computer bills as.</summary>
+    private Store? Firm()
+    {
+        var stores = new StoreRepository(App.Db);
+        return _editing?.StoreSyncId is { } firm ? stores.All().FirstOrDefault(s => s.SyncId == firm) : stores.Current();
     }
 
     /// <summary>Today's takings, which counter mode keeps off the counter.</summary>
@@ -515,8 +521,10 @@ public partial class BillingView : UserControl, IRefreshable
     {
         discount = 0;
         if (BillDiscountBox.Text.Trim().Length == 0) return true;
-        if (double.TryParse(BillDiscountBox.Text.Trim(), out discount) && discount >= 0) return true;
-        Say("That discount does not look right. Type a figure, like 20.", ok: false);
+        var bill = Math.Round(_lines.Sum(l => l.Total), 2);
+        if (double.TryParse(BillDiscountBox.Text.Trim(), out discount) && discount >= 0 && discount <= bill) return true;
+        Say(discount > bill ? $"That discount is more than the bill's {bill:0.00}. Type a smaller figure."
+            : "That discount does not look right. Type a figure, like 20.", ok: false);
         return false;
     }
 
@@ -531,11 +539,16 @@ public partial class BillingView : UserControl, IRefreshable
     }
 
     /// <summary>The bill on the screen as it prints.</summary>
-    private BillSheet Sheet(string number, DateTime at, double discount, double paid) =>
-        new(new ShopRepository(App.Db).Get(), number, at, (CustomerBox.SelectedItem as Party)?.Name,
+    private BillSheet Sheet(string number, DateTime at, double discount, double paid)
+    {
+        // A kachha firm charges no GST, so its bill carries no GSTIN but the firm's own.
+        var shop = new ShopRepository(App.Db).Get();
+        if (Firm() is { Kind: StoreKind.NonGst } kachha) shop = shop with { Gstin = kachha.Gstin };
+        return new(shop, number, at, (CustomerBox.SelectedItem as Party)?.Name,
             _lines.ToList(), BillTotals.Of(_lines, discount), paid,
             PaymentBox.SelectedIndex == 1 ? PaymentMode.Bank : PaymentMode.Cash,
             App.Db.GetSetting("bill_footer_line_v1") ?? "", App.Db.GetSetting("upi_id_v1") ?? "");
+    }
 
     private static int PaperWidth() =>
         int.TryParse(App.Db.GetSetting("printer_width_v1"), out var width) && width >= 80 ? 80 : 58;

@@ -122,6 +122,25 @@ public class BillingTests
     }
 
     [Fact]
+    public async Task CorrectionKeepsTheTaxModeTheBillWasWrittenUnder()
+    {
+        var coffee = Item("Coffee", 200, taxPct: 5);
+        _db.SetFlag("tax_on_v1", true);
+        var sales = new SaleRepository(_db);
+        async Task<int> WrittenUnder(TaxMode mode)
+        {
+            _db.SetSetting("tax_mode_v1", mode.ToName());
+            return await sales.CreateAsync(new[] { BillLine.For(_db, coffee, null) }, PaymentMode.Cash);
+        }
+        var onTop = await WrittenUnder(TaxMode.Exclusive);
+        var inside = await WrittenUnder(TaxMode.Inclusive);
+        _db.SetSetting("tax_mode_v1", TaxMode.Exclusive.ToName());
+
+        double Reopened(int id) => BillTotals.Of(sales.DraftLinesOf(id, _products).Select(l => l!).ToList(), 0).Total;
+        Assert.Equal((210.0, 200.0), (Reopened(onTop), Reopened(inside)));
+    }
+
+    [Fact]
     public void PrintedBillFitsTheRollItIsPrintedOn()
     {
         var shop = new Shop(1, "Gupta Stores", "Ram", "98100 00000", "", "12 Main Road, a long street name that wraps, Jaipur", "08ABCDE1234F1Z5");

@@ -215,6 +215,27 @@ public class SyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ACollectionWhoseAnswerWasLostIsKeptOnce()
+    {
+        using var a = Counter();
+        var losing = false;
+        Wire(a, () => losing);
+        var (unit, product) = Stocked(a);
+        var ravi = new PartyRepository(a).Create("Ravi", PartyKind.Customer);
+        await new SaleRepository(a).CreateAsync(Two(unit, product), PaymentMode.Cash, ravi);
+
+        losing = true;
+        Assert.Throws<NotSavedException>(() => new PaymentRepository(a).Collect(ravi, 15, PaymentMode.Cash));
+        // Collected again on the counter: new ids, the same money.
+        losing = false;
+        new PaymentRepository(a).Collect(ravi, 15, PaymentMode.Cash);
+
+        using var b = Counter();
+        await Pull(b);
+        Assert.Equal(1, Count(b, "payments"));
+    }
+
+    [Fact]
     public async Task SharedSettingsAndTheShopsDetailsReachTheOtherCounter()
     {
         using var a = Counter();
