@@ -541,9 +541,11 @@ public partial class BillingView : UserControl, IRefreshable
     /// <summary>The bill on the screen as it prints.</summary>
     private BillSheet Sheet(string number, DateTime at, double discount, double paid)
     {
-        // A kachha firm charges no GST, so its bill carries no GSTIN but the firm's own.
+        // A bill carries its firm's own GSTIN; a kachha firm charges no GST, so without one it carries none,
+        // and a GST firm without one carries the shop's.
         var shop = new ShopRepository(App.Db).Get();
-        if (Firm() is { Kind: StoreKind.NonGst } kachha) shop = shop with { Gstin = kachha.Gstin };
+        if (Firm() is { } firm && (firm.Kind == StoreKind.NonGst || !string.IsNullOrWhiteSpace(firm.Gstin)))
+            shop = shop with { Gstin = firm.Gstin };
         return new(shop, number, at, (CustomerBox.SelectedItem as Party)?.Name,
             _lines.ToList(), BillTotals.Of(_lines, discount), paid,
             PaymentBox.SelectedIndex == 1 ? PaymentMode.Bank : PaymentMode.Cash,
