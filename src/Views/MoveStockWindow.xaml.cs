@@ -64,14 +64,15 @@ public partial class MoveStockWindow : Window
     private void DrawDestinations()
     {
         if (ToBox is null || FromBox.SelectedItem is not Choice from) return;
-        // Read before ItemsSource is replaced, since the new source drops the old selection.
-        var wasGoingTo = (ToBox.SelectedItem as Choice)?.GodownId;
+        // Read before ItemsSource is replaced, since the new source drops the old selection. The
+        // choice itself, not its id: no pick yet and the unplaced row both have a null id.
+        var wasGoingTo = ToBox.SelectedItem as Choice;
         var here = _canTake.Where(p => p.GodownId != from.GodownId).ToList();
         ToBox.ItemsSource = here;
         // Keeps the previous destination if still offered, else the first real godown, else
         // whatever remains. Going to godown 3 and then picking godown 3 as the source falls back
         // to the first other godown.
-        ToBox.SelectedItem = here.FirstOrDefault(p => p.GodownId == wasGoingTo)
+        ToBox.SelectedItem = here.FirstOrDefault(p => p == wasGoingTo)
                           ?? here.FirstOrDefault(p => p.GodownId is not null)
                           ?? here.FirstOrDefault();
     }

@@ -276,6 +276,20 @@ public class SyncTests : IAsyncLifetime
         Assert.True((await second.SyncAsync()).Ok);
         Assert.Equal(5, new ProductRepository(other).ListAll().Single().Stock);
         Assert.Equal("Corner Store", new StoreRepository(other).Current()!.Name);
+
+        // A change saved while that first sync was on the wire is stamped no later than the
+        // waterline its answer brought; the next sync still sends it.
+        using (var stamp = db.Command("UPDATE products SET name = 'Soap bar', updated_at = $at"))
+        {
+            stamp.Parameters.AddWithValue("$at", SyncSerializer.FromIso(db.GetSetting("last_pulled_at_v1")));
+            stamp.ExecuteNonQuery();
+        }
+        Assert.True((await client.SyncAsync()).Ok);
+        using var third = AppDatabase.OpenInMemory();
+        using var fresh = new CloudClient(third);
+        fresh.Connect(_server.Address, _key);
+        Assert.True((await fresh.SyncAsync()).Ok);
+        Assert.Equal("Soap bar", new ProductRepository(third).ListAll().Single().Product.Name);
     }
 
     [Fact]

@@ -3,8 +3,9 @@
  * joining and leaving, drawing bill numbers, one-round-trip syncs and whole-database backups.
  * Connection state lives only in two settings rows, so every call rereads them and refuses without
  * touching the network when either is blank. SyncAsync drives the main path: it numbers held bills
- * through TakeInvoiceNumbersAsync, collects local changes since the stored waterline, posts them
- * through ExchangeAsync, applies the reply, then stores the billing mode and the new waterline.
+ * through TakeInvoiceNumbersAsync, collects local changes since the stored waterline (or the last
+ * collection, when earlier), posts them through ExchangeAsync, applies the reply, then stores the
+ * billing mode and the new waterline.
  * All requests share one HttpClient and carry the shop key, and most carry the device letter too.
  */
 using System.IO;
@@ -296,9 +297,13 @@ public sealed class CloudClient : IDisposable
             return CloudOutcome.Failed("This computer is not connected to the cloud yet.");
 
         // The waterline is kept as the server's own text for the request and turned into a tick
-        // only for collecting local rows; before the first sync it is null.
+        // only for collecting local rows; before the first sync it is null. Local rows are
+        // collected from a second before the last sync's collection when that is earlier: a row
+        // saved while that sync was on the wire is older than the waterline its answer brought.
         string? since = Blank(_db.GetSetting("last_pulled_at_v1"));
         long? sinceTick = SyncSerializer.FromIso(since);
+        if (sinceTick is { } mark && SyncSerializer.FromIso(Blank(_db.GetSetting("last_pushed_at_v1"))) is { } collected)
+            sinceTick = Math.Min(mark, collected - 1);
 
         /* Held bills are given their numbers from the shop's own counter before the changes are collected,
            so they go up already numbered. */
@@ -306,6 +311,7 @@ public sealed class CloudClient : IDisposable
 
         // Collect runs after held bills are numbered, so those bills go up with their numbers
         // already set.
+        var collectedAt = DateTime.UtcNow;
         JsonObject local = new SyncSerializer(_db).Collect(sinceTick);
         // Rows are counted before "since" is added, though only arrays count anyway.
         int pushed = CountRows(local);
@@ -329,8 +335,8 @@ public sealed class CloudClient : IDisposable
         // A reply without highWaterMark keeps the previous waterline instead of clearing it.
         if (!string.IsNullOrEmpty(water))
             _db.SetSetting("last_pulled_at_v1", water);
-        // The push time is recorded in UTC in round-trip "O" format.
-        _db.SetSetting("last_pushed_at_v1", DateTime.UtcNow.ToString("O"));
+        // The push time is when its changes were collected, in UTC in round-trip "O" format.
+        _db.SetSetting("last_pushed_at_v1", collectedAt.ToString("O"));
 
         return CloudOutcome.Success(pushed, applied);
     }
