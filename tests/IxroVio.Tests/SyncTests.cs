@@ -285,9 +285,8 @@ public class SyncTests : IAsyncLifetime
             stamp.ExecuteNonQuery();
         }
         Assert.True((await client.SyncAsync()).Ok);
-        using var third = AppDatabase.OpenInMemory();
+        using var third = Counter();
         using var fresh = new CloudClient(third);
-        fresh.Connect(_server.Address, _key);
         Assert.True((await fresh.SyncAsync()).Ok);
         Assert.Equal("Soap bar", new ProductRepository(third).ListAll().Single().Product.Name);
     }
