@@ -14,7 +14,7 @@ using IxroVio.Models;
 
 namespace IxroVio.Data;
 
-/// <summary>Products, with their units and categories (principle #19).</summary>
+/// <summary>Products, with their units and categories.</summary>
 public sealed class ProductRepository
 {
     // One column list for every product read; ReadProduct takes the columns
@@ -105,7 +105,7 @@ public sealed class ProductRepository
 
     /// <summary>
     /// A unit of the shop's own - "box", "dozen", "litre" - for things that
-    /// do not go by kg or piece (CURRENT_STATUS #134-55).
+    /// do not go by kg or piece.
     /// <para>The code is the given code, or else the name, cut to 12 letters. A unit
     /// of the same name is brought back (and undeleted) rather than made twice.</para>
     /// </summary>
@@ -273,7 +273,7 @@ public sealed class ProductRepository
     /// The product with this barcode, ignoring archived ones — a barcode is a
     /// label on the box, and a retired product is not on the shelf. Null when
     /// nothing carries it. Returns one; two products never share a barcode by
-    /// convention, and nothing here enforces it (task #134-64).
+    /// convention, and nothing here enforces it.
     /// </summary>
     public Product? ByBarcode(string barcode)
     {
@@ -292,8 +292,8 @@ public sealed class ProductRepository
 
     /// <summary>
     /// Change a product's details - every field a product card shows, including its
-    /// units, picture and category (task #176). Item number and stock are not touched;
-    /// stock moves only through the Stock Ledger (principle #5).
+    /// units, picture and category. Item number and stock are not touched;
+    /// stock moves only through the Stock Ledger.
     /// </summary>
     public void Update(int id, string name, int unitId, double salePrice, double purchasePrice,
         int? categoryId, string iconEmoji, bool trackStock, string? barcode, double? mrp,
@@ -336,7 +336,7 @@ public sealed class ProductRepository
         w.Commit();
     }
 
-    /// <summary>Change (or clear) a product's best-before date - the batch expiry alert (#109).</summary>
+    /// <summary>Change (or clear) a product's best-before date - the batch expiry alert.</summary>
     public void SetExpiry(int id, DateTime? expiryDate)
     {
         // A null date clears the column to NULL; nothing else on the row changes except
@@ -370,7 +370,7 @@ public sealed class ProductRepository
 
     /// <summary>
     /// The shop's own group for stock - add one straight away when setting a
-    /// product up (task #134-42). Emoji optional (principle #20), as ever.
+    /// product up. Emoji optional, as ever.
     /// </summary>
     public int CreateCategory(string name, string iconEmoji = "")
     {
