@@ -103,14 +103,14 @@ internal static class SameSave
         var pairs = new List<(string table, string now, string before)>();
         foreach (var (list, table) in Lists)
         {
-            var was = Rows(before[list]);
-            var isNow = Rows(now[list]);
+            var firstRows = Rows(before[list]);
+            var resentRows = Rows(now[list]);
             // Rows of the first save whose id the second save no longer carries: the only ones a
             // new row can be a repeat of.
-            var lost = was.Where(w => isNow.All(n => IdOf(n) != IdOf(w))).ToList();
+            var lost = firstRows.Where(w => resentRows.All(n => IdOf(n) != IdOf(w))).ToList();
             // Only rows whose id the first save never had are tried. Each first-save row is taken
             // at most once and removed on a match, and break moves on to the next new row.
-            foreach (var n in isNow.Where(n => was.All(w => IdOf(w) != IdOf(n))))
+            foreach (var n in resentRows.Where(n => firstRows.All(w => IdOf(w) != IdOf(n))))
                 foreach (var w in lost.ToList())
                     if (Repeats(list, table, n, w, pairs) is { } repeat)
                     {
@@ -134,11 +134,11 @@ internal static class SameSave
     /// <summary>Whether two rows are the same save, with the ids paired; a purchase's lines and stock moves are paired too. Null when they differ.</summary>
     private static List<(string table, string now, string before)> Repeats(string list, string table, JsonObject row, JsonObject candidate, List<(string table, string now, string before)> known)
     {
-        string syncId = IdOf(row), mine;
+        string syncId = IdOf(row), firstSent;
         // A row without an id on either side can never be paired.
-        if (string.IsNullOrEmpty(syncId) || string.IsNullOrEmpty(mine = IdOf(candidate))) return null;
+        if (string.IsNullOrEmpty(syncId) || string.IsNullOrEmpty(firstSent = IdOf(candidate))) return null;
         // Tuples are (table, id in the resend, id first sent).
-        var pairs = new List<(string table, string now, string before)> { (table, syncId, mine) };
+        var pairs = new List<(string table, string now, string before)> { (table, syncId, firstSent) };
         if (list == "purchases")
         {
             // Lines and moves are passed first save first, matched by position, and must have the
@@ -151,23 +151,23 @@ internal static class SameSave
         var sent = Stripped(row);
         // A plain text replace over the whole JSON string: every paired new id anywhere in the
         // row, including ids that refer to other rows, becomes its first-sent id.
-        foreach (var (_, ledger, saved) in known.Concat(pairs)) sent = sent.Replace(ledger, saved, StringComparison.Ordinal);
+        foreach (var (_, now, before) in known.Concat(pairs)) sent = sent.Replace(now, before, StringComparison.Ordinal);
         // Compared as JSON text, so equal rows must also list their fields in the same order.
         return sent == Stripped(candidate) ? pairs : null;
     }
 
     /// <summary>Pairs two copies of a row's nested rows in order. False when the counts differ or a row has no id.</summary>
-    private static bool PairAll(string table, JsonNode was, JsonNode isNow, List<(string table, string now, string before)> pairs)
+    private static bool PairAll(string table, JsonNode first, JsonNode resent, List<(string table, string now, string before)> pairs)
     {
-        var before = Rows(was);
-        var now = Rows(isNow);
+        var before = Rows(first);
+        var now = Rows(resent);
         // Different counts mean a different purchase, so the whole row is rejected.
         if (before.Count != now.Count) return false;
         for (var i = 0; i < before.Count; i++)
         {
-            string syncId = IdOf(before[i]), mine;
-            if (string.IsNullOrEmpty(syncId) || string.IsNullOrEmpty(mine = IdOf(now[i]))) return false;
-            pairs.Add((table, mine, syncId));
+            string firstSent = IdOf(before[i]), resentId;
+            if (string.IsNullOrEmpty(firstSent) || string.IsNullOrEmpty(resentId = IdOf(now[i]))) return false;
+            pairs.Add((table, resentId, firstSent));
         }
         return true;
     }
@@ -176,7 +176,7 @@ internal static class SameSave
     {
         // Stripping works on a deep copy, so the payload being sent and the remembered one keep
         // their timestamps and itemNo.
-        var copy = (JsonObject)((JsonObject)row).DeepClone();
+        var copy = (JsonObject)row.DeepClone();
         Strip(copy);
         return copy.ToJsonString();
     }

@@ -131,11 +131,11 @@ public sealed class ProductRepository
         {
             if (existing.IsArchived)
             {
-                using var un = _db.Command(
+                using var restore = _db.Command(
                     "UPDATE units SET is_archived = 0, updated_at = $now WHERE id = $id");
-                un.Parameters.AddWithValue("$now", Clock.Now());
-                un.Parameters.AddWithValue("$id", existing.Id);
-                un.ExecuteNonQuery();
+                restore.Parameters.AddWithValue("$now", Clock.Now());
+                restore.Parameters.AddWithValue("$id", existing.Id);
+                restore.ExecuteNonQuery();
             }
             w.Commit();
             return existing.Id;

@@ -171,7 +171,7 @@ public sealed class PurchaseRepository
         // With no store, every purchase is listed. The default store also takes purchases saved
         // with no store, and any other store takes only its own. The clause is fixed text, and the
         // store id goes in as $firm, which is added only when a store is given.
-        var tenant = firm is null ? string.Empty
+        var storeFilter = firm is null ? string.Empty
             : firm.IsDefault ? " AND (p.store_sync_id = $firm OR p.store_sync_id IS NULL)" : " AND p.store_sync_id = $firm";
         // from is inclusive and to is exclusive, so back-to-back ranges never share a row. Rows
         // come newest first, with id breaking ties, and COALESCE gives bills with no supplier an
@@ -179,7 +179,7 @@ public sealed class PurchaseRepository
         using var cmd = _db.Command(
             "SELECT p.id, p.bill_no, COALESCE(pa.name, ''), p.occurred_at, p.total, p.paid_amount " +
             "FROM purchases p LEFT JOIN parties pa ON pa.id = p.party_id " +
-            "WHERE p.occurred_at >= $from AND p.occurred_at < $to AND p.status = $status" + tenant +
+            "WHERE p.occurred_at >= $from AND p.occurred_at < $to AND p.status = $status" + storeFilter +
             " ORDER BY p.occurred_at DESC, p.id DESC");
         cmd.Parameters.AddWithValue("$from", Clock.From(from));
         cmd.Parameters.AddWithValue("$to", Clock.From(to));

@@ -79,10 +79,10 @@ public static class UnitChoice
         // With no match, FirstOrDefault yields the default tuple, whose Name and Short are both
         // null. The name is then stored as typed, untrimmed, with no short code. A match stores
         // the list's own spelling, so "  litre" becomes "Litre" with "ltr".
-        var spoke = Common.FirstOrDefault(
+        var ready = Common.FirstOrDefault(
             c => string.Equals(c.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
         var repository = new ProductRepository(db);
-        var id = repository.CreateUnit(spoke.Name ?? name, spoke.Short);
+        var id = repository.CreateUnit(ready.Name ?? name, ready.Short);
 
         // The list is read again to return the stored row, and Single throws unless the new id
         // appears exactly once.
@@ -108,7 +108,7 @@ public static class UnitChoice
         var ticked = Stored(db);
         // If no stored id matches any unit, because nothing is ticked or every ticked unit is
         // gone, the full list is returned, archived units included.
-        if (all.Where(u => ticked.Contains(u.SyncId)).ToList().Count == 0)
+        if (!all.Any(u => ticked.Contains(u.SyncId)))
         {
             return all;
         }

@@ -120,7 +120,7 @@ public partial class FirmsWindow : Window
         var gstin = GstinBox.Text.Trim();
         // GSTIN goes as null both for kachha firms and when its box is empty; address and
         // importFromFirmId always go as null.
-        var one = await _api.PostAsync("/api/web/firms", new
+        var answer = await _api.PostAsync("/api/web/firms", new
         {
             name,
             kind = kachha ? "NonGst" : "Gst",
@@ -132,7 +132,7 @@ public partial class FirmsWindow : Window
         AddButton.IsEnabled = true;
         AddButton.Content = "Add this firm";
 
-        if (!one.Ok) { Say(one.Error, ok: false); return; }
+        if (!answer.Ok) { Say(answer.Error, ok: false); return; }
 
         NameBox.Clear();
         PrefixBox.Clear();

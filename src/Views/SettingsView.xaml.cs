@@ -1413,14 +1413,14 @@ public partial class SettingsView : UserControl, IRefreshable
 
             // The prefix in the server's reply is preferred. If the reply has none, the wanted
             // text plus a hyphen is assumed, so INV becomes INV-.
-            var now = saved.Body?["prefix"]?.GetValue<string>() ?? wanted + "-";
+            var prefix = saved.Body?["prefix"]?.GetValue<string>() ?? wanted + "-";
             // Stored locally so that ShowBillingMode and the box show it without waiting for
             // another reply.
-            App.Db.SetSetting("server_number_prefix_v1", now);
-            CloudPrefixBox.Text = now;
+            App.Db.SetSetting("server_number_prefix_v1", prefix);
+            CloudPrefixBox.Text = prefix;
             ShowBillingMode();
             Say(CloudSaidBox, CloudSaidText,
-                $"Done. The next bill from any counter or phone in the shop starts {now}. "
+                $"Done. The next bill from any counter or phone in the shop starts {prefix}. "
                 + "Bills already made keep their numbers.", ok: true);
         }
         finally
@@ -1492,18 +1492,18 @@ public partial class SettingsView : UserControl, IRefreshable
         CloudSyncButton.Content = "Syncing…";
         // ExclusiveAsync gives null when another sync holds the lock, and that case is reported as
         // a notice, not an error.
-        var r = await App.Sync.ExclusiveAsync(c => c.SyncAsync());
+        var outcome = await App.Sync.ExclusiveAsync(c => c.SyncAsync());
         CloudSyncButton.IsEnabled = true;
         CloudSyncButton.Content = "Sync now";
         ShowCloud();
-        if (r == null)   // a sync already holding the shared lock
+        if (outcome == null)   // a sync already holding the shared lock
         {
             Say(CloudSaidBox, CloudSaidText, "A sync is already running. It will be done in a moment.", ok: true);
             return;
         }
         // On success, the pushed and pulled counts are shown. On failure, the error is shown, or a
         // default message when there is none.
-        Say(CloudSaidBox, CloudSaidText, r.Ok ? $"Synced. {r.Pushed} sent, {r.Pulled} received." : r.Error ?? "Sync failed.", ok: r.Ok);
+        Say(CloudSaidBox, CloudSaidText, outcome.Ok ? $"Synced. {outcome.Pushed} sent, {outcome.Pulled} received." : outcome.Error ?? "Sync failed.", ok: outcome.Ok);
     }
 
     private async void BackupToCloud(object sender, RoutedEventArgs e)

@@ -45,8 +45,8 @@ public class SyncTests : IAsyncLifetime
     }
 
     /// <summary>The answer as CloudCounter.ExchangeNow maps it.</summary>
-    private static CloudBooks.ServerAnswer Answer((bool Ok, JsonObject Body, string Error, bool NoLinkup) r)
-        => r.Ok ? CloudBooks.ServerAnswer.Took(r.Body) : r.NoLinkup ? CloudBooks.ServerAnswer.NoLine(r.Error) : CloudBooks.ServerAnswer.Refused(r.Error);
+    private static CloudBooks.ServerAnswer Answer((bool Ok, JsonObject Body, string Error, bool Unreachable) r)
+        => r.Ok ? CloudBooks.ServerAnswer.Took(r.Body) : r.Unreachable ? CloudBooks.ServerAnswer.NoLine(r.Error) : CloudBooks.ServerAnswer.Refused(r.Error);
 
     /// <summary>Wires the gate as CloudCounter does; lose says whether this answer goes missing on the way back.</summary>
     private static void Wire(AppDatabase db, Func<bool> lose = null)

@@ -129,10 +129,10 @@ public sealed class CloudClient : IDisposable
     {
         // Falls back to device letter "A" when none is set, the same default the request headers
         // use.
-        string deviceName = Blank(_db.GetSetting("device_letter_v1")) ?? "A";
+        string deviceLetter = Blank(_db.GetSetting("device_letter_v1")) ?? "A";
         // With no invoice prefix set, device letter B gives the run "B-".
-        string folder = Blank(_db.GetSetting("invoice_prefix_v1")) ?? deviceName + "-";
-        new SaleRepository(_db, null).ResumeRunFor(folder);
+        string prefix = Blank(_db.GetSetting("invoice_prefix_v1")) ?? deviceLetter + "-";
+        new SaleRepository(_db, null).ResumeRunFor(prefix);
     }
 
     /// <summary>
@@ -244,7 +244,7 @@ public sealed class CloudClient : IDisposable
     /// so what this returns, whenever it could be a sync envelope at all, drops straight into
     /// <see cref="SyncApplier"/>.
     /// </summary>
-    internal async Task<(bool Ok, JsonObject? Body, string? Error, bool NoLinkup)> ExchangeAsync(
+    internal async Task<(bool Ok, JsonObject? Body, string? Error, bool Unreachable)> ExchangeAsync(
         JsonObject outgoing,
         CancellationToken cancellationToken = default)
     {
@@ -266,7 +266,7 @@ public sealed class CloudClient : IDisposable
             // five-minute timeout.
             using var response = await _http.SendAsync(request, cancellationToken);
             JsonObject? body = await ReadJsonAsync(response, cancellationToken);
-            // A refusal still returns the parsed body with the complaint, and NoLinkup stays false
+            // A refusal still returns the parsed body with the complaint, and Unreachable stays false
             // because the server was reached.
             if (!response.IsSuccessStatusCode)
                 return (false, body, Complaint(body, response.StatusCode, "Sync failed"), false);
@@ -278,7 +278,7 @@ public sealed class CloudClient : IDisposable
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            // NoLinkup is true both here and when the computer is not connected, meaning no answer
+            // Unreachable is true both here and when the computer is not connected, meaning no answer
             // from the server exists.
             return (false, null, "Could not reach the cloud server.", true);
         }
@@ -331,10 +331,10 @@ public sealed class CloudClient : IDisposable
         // it.
         if (applied > 0) ResumeTheRun();
 
-        string? water = result.Body!["highWaterMark"]?.GetValue<string>();
+        string? watermark = result.Body!["highWaterMark"]?.GetValue<string>();
         // A reply without highWaterMark keeps the previous waterline instead of clearing it.
-        if (!string.IsNullOrEmpty(water))
-            _db.SetSetting("last_pulled_at_v1", water);
+        if (!string.IsNullOrEmpty(watermark))
+            _db.SetSetting("last_pulled_at_v1", watermark);
         // The push time is when its changes were collected, in UTC in round-trip "O" format.
         _db.SetSetting("last_pushed_at_v1", collectedAt.ToString("O"));
 
