@@ -15,6 +15,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using IxroVio.Services.Activation;
 using IxroVio.Cloud;
+using IxroVio.Data;
 using IxroVio.Views;
 
 namespace IxroVio;
@@ -119,7 +120,7 @@ public partial class MainWindow : Window
         // basics here. The decision looks at the database, because a shop already in use
         // arrives with its own records and a new shop has none.
         if (cloud.LastHeard != null
-            && new IxroVio.Data.ProductRepository(App.Db).ListUnits().Count == 0)
+            && new ProductRepository(App.Db).ListUnits().Count == 0)
         {
             try
             {
@@ -127,7 +128,7 @@ public partial class MainWindow : Window
                 // caught here; any other exception leaves this async Loaded handler.
                 using (var write = App.Db.BeginWrite())
                 {
-                    IxroVio.Data.Seed.EnsureBasics(App.Db);
+                    Seed.EnsureBasics(App.Db);
                     write.Commit();
                 }
             }
@@ -173,7 +174,7 @@ public partial class MainWindow : Window
 
     private static bool IsTypingSomewhere()
     {
-        var focused = System.Windows.Input.Keyboard.FocusedElement;
+        var focused = Keyboard.FocusedElement;
         // Only these three focused types count; focus on a button or list leaves both post-pull
         // redraws and the '/' shortcut active.
         return focused is TextBox or ComboBox or PasswordBox;
@@ -371,13 +372,13 @@ public partial class MainWindow : Window
     }
 
     private void HowToRenew(object sender, RoutedEventArgs e)
-        => System.Windows.MessageBox.Show(
+        => MessageBox.Show(
             "Renew on retailcloud.example, signed in with the same email.\n\nOnce the payment is recorded, this app picks it up on its next check — or open Settings and sign in again to make it check now.\n\nYour bills, stock and credit are on our server and are not affected.",
             "Renewing", MessageBoxButton.OK, MessageBoxImage.Information);
 
     private void SignOut(object sender, RoutedEventArgs e)
     {
-        if (System.Windows.MessageBox.Show(
+        if (MessageBox.Show(
                 "Sign out of Valvidor on this computer?\n\nYour bills, stock and credit stay on our server, and every other counter and phone goes on billing. Signing out frees this counter's place in your plan.",
                 "Sign out", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             return;

@@ -71,7 +71,6 @@ public partial class SetupWindow : Window
         DoneButton.IsEnabled = false;
         DoneButton.Content = "Setting up…";
 
-        MainWindow window;
         try
         {
             // The shop's details go to the server first, as Settings saves them: the books are read
@@ -95,7 +94,7 @@ public partial class SetupWindow : Window
             return;
         }
 
-        window = new MainWindow();
+        var window = new MainWindow();
         // The new window becomes Application.Current.MainWindow before this one closes, so closing
         // the setup window does not count as closing the main window.
         Application.Current.MainWindow = window;

@@ -6,6 +6,7 @@
  * push mark and rebuilds the per-database fingerprint table. A shared save counter lets PullAsync
  * discard an answer that raced a save.
  */
+using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using IxroVio.Data;
 using IxroVio.Services.Sync;
@@ -153,7 +154,7 @@ internal static class CloudBooks
     /// The rows as they were last sent, keyed by entry and sync id, per database and
     /// in memory — so a row that has not changed since is not sent again.
     /// </summary>
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<AppDatabase, Dictionary<string, string>> AsSent = new();
+    private static readonly ConditionalWeakTable<AppDatabase, Dictionary<string, string>> AsSent = new();
 
     /// <summary>
     /// With no table for this database yet, nothing is dropped. A row is dropped only when its

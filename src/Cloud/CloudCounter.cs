@@ -6,6 +6,7 @@
  * asynchronously and skips a call that arrives mid-pull. Both report through Heard, which keeps
  * LastHeard and Offline and raises StateChanged.
  */
+using System.Text.Json.Nodes;
 using System.Windows.Threading;
 using IxroVio.Data;
 using IxroVio.Services.Sync;
@@ -21,14 +22,14 @@ internal sealed class CloudCounter
     /// Set only by StartWith, so it is null until the first start and afterwards always the most
     /// recently started counter.
     /// </summary>
-    static public CloudCounter Current { get; private set; }
+    public static CloudCounter Current { get; private set; }
 
     private readonly AppDatabase _db;
     /// <summary>
     /// Shared by saves and pulls; the tuple's unreachable flag, not ok, decides whether the counter
     /// counts as offline.
     /// </summary>
-    private readonly Func<System.Text.Json.Nodes.JsonObject, Task<(bool ok, System.Text.Json.Nodes.JsonObject body, string error, bool unreachable)>> _exchange;
+    private readonly Func<JsonObject, Task<(bool ok, JsonObject body, string error, bool unreachable)>> _exchange;
     private readonly DispatcherTimer _timer;
     /// <summary>
     /// Set for the length of a pull, so a tick or a manual call that arrives before the previous
@@ -55,7 +56,7 @@ internal sealed class CloudCounter
     /// Private: StartWith is the only way in, so no counter exists without BookGate being pointed
     /// at it.
     /// </summary>
-    private CloudCounter(AppDatabase db, Func<System.Text.Json.Nodes.JsonObject, Task<(bool ok, System.Text.Json.Nodes.JsonObject body, string error, bool unreachable)>> exchange)
+    private CloudCounter(AppDatabase db, Func<JsonObject, Task<(bool ok, JsonObject body, string error, bool unreachable)>> exchange)
     {
         _db = db;
         _exchange = exchange;
@@ -67,11 +68,11 @@ internal sealed class CloudCounter
     }
 
     /// <summary>Lights the counter: every save from anywhere on it now goes to the server, and a pull starts.</summary>
-    static public CloudCounter Start(AppDatabase db, CloudClient client)
+    public static CloudCounter Start(AppDatabase db, CloudClient client)
         => StartWith(db, payload => client.ExchangeAsync(payload));
 
     /// <summary>The gate, with the server named as a function so a test can stand it in for the network.</summary>
-    internal static CloudCounter StartWith(AppDatabase db, Func<System.Text.Json.Nodes.JsonObject, Task<(bool ok, System.Text.Json.Nodes.JsonObject body, string error, bool unreachable)>> exchange)
+    internal static CloudCounter StartWith(AppDatabase db, Func<JsonObject, Task<(bool ok, JsonObject body, string error, bool unreachable)>> exchange)
     {
         // Only the old counter's timer is stopped, so two counters never pull the same ledger on a
         // timer.
@@ -83,7 +84,7 @@ internal sealed class CloudCounter
         return counter;
     }
 
-    internal CloudBooks.ServerAnswer ExchangeNow(System.Text.Json.Nodes.JsonObject payload)
+    internal CloudBooks.ServerAnswer ExchangeNow(JsonObject payload)
     {
         // The save is on its own thread: the counter's screens are waiting for the answer on the one they are on, and a save on that thread would wait on a thread waiting on it.
         var task = Task.Run(() => _exchange(payload));

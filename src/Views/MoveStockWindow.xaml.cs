@@ -46,11 +46,10 @@ public partial class MoveStockWindow : Window
         // Where there is stock to take from: every place holding some.
         var held = standing.Where(s => s.Qty > 0)
             .Select(s => new Choice(s.GodownId, s.GodownName, s.Qty)).ToList();
-        var canTake = new List<Choice>();
-        canTake.AddRange(godowns.Select(g => new Choice(g.Id, g.Name,
+        _canTake = new List<Choice>();
+        _canTake.AddRange(godowns.Select(g => new Choice(g.Id, g.Name,
             standing.FirstOrDefault(s => s.GodownId == g.Id)?.Qty ?? 0)));
-        canTake.AddRange(standing.Where(s => s.IsUnplaced).Select(s => new Choice(null, s.GodownName, s.Qty)));
-        _canTake = canTake;
+        _canTake.AddRange(standing.Where(s => s.IsUnplaced).Select(s => new Choice(null, s.GodownName, s.Qty)));
 
         FromBox.ItemsSource = held;
         FromBox.SelectedIndex = 0;

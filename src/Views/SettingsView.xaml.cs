@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -564,7 +565,7 @@ public partial class SettingsView : UserControl, IRefreshable
                 : $"LAST SENT {last:dd MMM, h:mm tt}.";
     }
 
-    private void ShopCloudChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void ShopCloudChanged(object sender, SelectionChangedEventArgs e)
     {
         // Ignores selections made by ShowShopCloud itself, then stores the choice and redraws so
         // the panels match it.
@@ -792,7 +793,7 @@ public partial class SettingsView : UserControl, IRefreshable
         }
         // Shutdown runs whether or not the restore finished, because App.Db has already been
         // disposed and the app cannot go on with it.
-        System.Windows.Application.Current.Shutdown();
+        Application.Current.Shutdown();
     }
 
     // ---------------------------------------------------------- device modes
@@ -1395,11 +1396,11 @@ public partial class SettingsView : UserControl, IRefreshable
 
             // Picks the firm flagged isCurrent, or failing that the one flagged isDefault. A body
             // that is not an array gives null.
-            var current = (firms.Body as System.Text.Json.Nodes.JsonArray)
-                              ?.OfType<System.Text.Json.Nodes.JsonObject>().FirstOrDefault(
+            var current = (firms.Body as JsonArray)
+                              ?.OfType<JsonObject>().FirstOrDefault(
                                   f => f["isCurrent"]?.GetValue<bool>() == true)
-                          ?? (firms.Body as System.Text.Json.Nodes.JsonArray)
-                              ?.OfType<System.Text.Json.Nodes.JsonObject>().FirstOrDefault(
+                          ?? (firms.Body as JsonArray)
+                              ?.OfType<JsonObject>().FirstOrDefault(
                                   f => f["isDefault"]?.GetValue<bool>() == true);
             if (current == null)
             {
@@ -1528,11 +1529,11 @@ public partial class SettingsView : UserControl, IRefreshable
 
     /// <summary>Which shop the counter is billing. Shown only when there is more than one
     /// shop to choose between, so a single-shop owner never sees a control they cannot use.</summary>
-    private void BillingAsChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void BillingAsChanged(object sender, SelectionChangedEventArgs e)
     {
         // Ignores selections made during the fill and items that are not stores. A real choice is
         // stored through Choose, and the hosting MainWindow is asked to RefreshAll.
-        if (_fillingBillingAs || BillingAsBox.SelectedItem is not Data.Store store) return;
+        if (_fillingBillingAs || BillingAsBox.SelectedItem is not Store store) return;
         new StoreRepository(App.Db).Choose(store.SyncId);
         (Window.GetWindow(this) as MainWindow)?.RefreshAll();
     }
