@@ -85,7 +85,7 @@ internal static class CloudNumbers
         => node is JsonValue value
             ? value.TryGetValue<int>(out var whole) ? whole
                 : value.TryGetValue<long>(out var big) ? (int)big
-                : value.TryGetValue<double>(out var half) ? (int)half
+                : value.TryGetValue<double>(out var real) ? (int)real
                 : null
             : null;
 

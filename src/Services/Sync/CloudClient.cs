@@ -204,20 +204,20 @@ public sealed class CloudClient : IDisposable
     {
         // Anything but a JSON object, a missing billing key included, leaves the stored settings
         // as they are.
-        if (billing is not JsonObject mode) return;
+        if (billing is not JsonObject block) return;
 
         /* Only overwrite once the server has actually spoken: an older server sends no mode here, and what is
            already stored must stand until it does. */
-        string? m = mode["mode"]?.GetValue<string>();
-        if (m is null || m.Length <= 0) return;
+        string? mode = block["mode"]?.GetValue<string>();
+        if (mode is null || mode.Length <= 0) return;
 
         // Once a mode is present all three settings are rewritten together, so a missing prefix is
         // stored as empty and a missing device count as 0 rather than keeping the old values.
-        _db.SetSetting("billing_mode_v1", m);
-        _db.SetSetting("server_number_prefix_v1", mode["numberPrefix"]?.GetValue<string>() ?? string.Empty);
+        _db.SetSetting("billing_mode_v1", mode);
+        _db.SetSetting("server_number_prefix_v1", block["numberPrefix"]?.GetValue<string>() ?? string.Empty);
         // Invariant culture keeps the stored count readable whatever the machine's regional
         // settings.
-        _db.SetSetting("billing_device_count_v1", (mode["deviceCount"]?.GetValue<int>() ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        _db.SetSetting("billing_device_count_v1", (block["deviceCount"]?.GetValue<int>() ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 
     /// <summary>
